@@ -1,0 +1,213 @@
+using System.Buffers.Binary;
+using System.Text;
+using RalveFen.Core.GameRecording;
+
+namespace RalveFen.DziennikPokladowy.Telemetry;
+
+internal static class TelemetryWire
+{
+    private const int Varint = 0, Fixed64 = 1, Bytes = 2, Fixed32 = 5;
+
+    internal static TelemetryFrame Read(ReadOnlySpan<byte> payload)
+    {
+        TelemetryActor? actor = null; TelemetryVehicle? vehicle = null;
+        GameCharacterActivity?[]? activities = null;
+        var reader = new Reader(payload);
+        while (reader.Next(out var field))
+        {
+            // Unknown field numbers and non-length-delimited fields are skipped, so an empty
+            // payload yields a frame of nulls.
+            if (field.Wire != Bytes) continue;
+            switch (field.Number)
+            {
+                case 3: vehicle = ReadVehicle(field.Data); break;
+                case 5: activities = ReadActivities(field.Data); break;
+                case 6: actor = ReadActor(field.Data); break;
+            }
+        }
+        return new TelemetryFrame(actor, vehicle, activities);
+    }
+
+    private static TelemetryActor? ReadActor(ReadOnlySpan<byte> actor)
+    {
+        if (!TryMessage(actor, 2, out var payload)) return null;
+        ulong role = 0, activity = 0; long? index = null;
+        var reader = new Reader(payload);
+        while (reader.Next(out var field))
+        {
+            if (field.Wire != Varint) continue;
+            switch (field.Number)
+            {
+                case 1: role = field.Value; break;
+                case 2: activity = field.Value; break;
+                // An index of 0 is treated as absent.
+                case 4: index = field.Value == 0 ? null : (long)field.Value; break;
+            }
+        }
+        // Role 1 or 2 means Pilot whatever the activity; otherwise the activity decides.
+        var parsedRole = role is 1 or 2 ? GameCrewRole.Pilot : activity switch
+        {
+            1 => GameCrewRole.Engineer,
+            2 or 3 => GameCrewRole.GunnerTurret,
+            _ => (GameCrewRole?)null,
+        };
+        return new TelemetryActor(parsedRole, index);
+    }
+
+    private static TelemetryVehicle? ReadVehicle(ReadOnlySpan<byte> vehicle)
+    {
+        if (!TryMessage(vehicle, 2, out var payload)) return null;
+        GameEntityReference? ship = null; var voiceActive = false; bool? multicrew = null;
+        Flight flight = default;
+        var reader = new Reader(payload);
+        while (reader.Next(out var field))
+        {
+            switch (field)
+            {
+                case { Number: 4, Wire: Varint }: voiceActive = field.Value == 1; break;
+                case { Number: 8, Wire: Bytes }: flight = ReadFlight(field.Data); break;
+                case { Number: 9, Wire: Bytes }: multicrew = ReadScalar(field.Data, 2) != 0; break;
+                // Names over 128 bytes are dropped; invalid UTF-8 becomes U+FFFD.
+                case { Number: 2, Wire: Bytes }: ship = field.Data.Length <= 128 ? TelemetryFrame.Ship(Encoding.UTF8.GetString(field.Data)) : null; break;
+            }
+        }
+        // Without field 8, flight stays default and all four flight values are null.
+        return new TelemetryVehicle(ship, voiceActive, multicrew, flight.Landed, flight.Gear, flight.Speed, flight.Altitude);
+    }
+
+    private static Flight ReadFlight(ReadOnlySpan<byte> payload)
+    {
+        bool? landed = null; GameLandingGearState? gear = null;
+        double? speed = null, altitude = null;
+        if (TryMessage(payload, 1, out var gearPayload))
+        {
+            landed = ReadScalar(gearPayload, 1) != 0;
+            gear = ReadScalar(gearPayload, 2) switch
+            {
+                1 => GameLandingGearState.Deployed, 2 => GameLandingGearState.Retracted,
+                3 => GameLandingGearState.Deploying, 4 => GameLandingGearState.Retracting,
+                _ => null,
+            };
+        }
+        if (TryMessage(payload, 3, out var total))
+        {
+            var reader = new Reader(total);
+            while (reader.Next(out var field))
+            {
+                if (field.Wire != Fixed32 || field.Number is not (1 or 7)) continue;
+                var value = BitConverter.UInt32BitsToSingle((uint)field.Value);
+                // Only finite values above zero are kept; zero, negatives, NaN, infinity and
+                // float.MaxValue all become null, so a stationary ship reports no speed.
+                double? parsed = value is > 0.0f and < float.MaxValue ? value : null;
+                if (field.Number == 1) speed = parsed; else altitude = parsed;
+            }
+        }
+        return new Flight(landed, gear, speed, altitude);
+    }
+
+    private static GameCharacterActivity?[]? ReadActivities(ReadOnlySpan<byte> payload)
+    {
+        // Dojrzała drabina oficerska ma sześć stopni. Nieznany identyfikator osiągnięcia
+        // nie może ugasić pozostałych: powtarzane pole dostarcza nam znane szczeble nawet obok
+        // przyszłej pozycji, którą serwer doda, zanim lokalny odbiornik zyska tłumaczenie.
+        List<GameCharacterActivity?>? activities = null;
+        var reader = new Reader(payload);
+        while (reader.Next(out var field))
+        {
+            // At most 64 ranks are kept; later entries are read but dropped.
+            if (field is not { Number: 1, Wire: Bytes } || activities is { Count: >= 64 }) continue;
+            activities ??= [];
+            activities.Add(ReadScalar(field.Data, 1) switch
+            {
+                1 => GameCharacterActivity.None, 2 => GameCharacterActivity.Operative,
+                3 => GameCharacterActivity.Private, 4 => GameCharacterActivity.SpecialistFirstClass,
+                5 => GameCharacterActivity.SeniorSpecialist, 6 => GameCharacterActivity.Officer,
+                _ => null,
+            });
+        }
+        // Returns null, never an empty array, when no rank field appears.
+        return activities?.ToArray();
+    }
+
+    private static bool TryMessage(ReadOnlySpan<byte> payload, int number,
+        out ReadOnlySpan<byte> message)
+    {
+        message = default; var found = false;
+        var reader = new Reader(payload);
+        while (reader.Next(out var field))
+            if (field.Number == number && field.Wire == Bytes) { message = field.Data; found = true; }
+        return found;
+    }
+
+    private static ulong ReadScalar(ReadOnlySpan<byte> payload, int number)
+    {
+        ulong value = 0;
+        var reader = new Reader(payload);
+        while (reader.Next(out var field))
+            if (field.Number == number && field.Wire == Varint) value = field.Value;
+        return value;
+    }
+
+    private readonly record struct Flight(bool? Landed, GameLandingGearState? Gear,
+        double? Speed, double? Altitude);
+
+    private readonly ref struct Field(int number, int wire, ulong value, ReadOnlySpan<byte> data)
+    {
+        internal int Number { get; } = number;
+        internal int Wire { get; } = wire;
+        internal ulong Value { get; } = value;
+        internal ReadOnlySpan<byte> Data { get; } = data;
+    }
+
+    private ref struct Reader
+    {
+        private ReadOnlySpan<byte> remaining;
+        public Reader(ReadOnlySpan<byte> payload) => remaining = payload;
+
+        internal bool Next(out Field field)
+        {
+            field = default;
+            if (remaining.IsEmpty) return false;
+            var key = ReadVarint(); var number = key >> 3;
+            // Field numbers must lie in 1..0x1FFFFFFF, the protobuf range; a zero number also
+            // catches a stray zero byte.
+            if (number > 0x1FFFFFFF || number == 0) throw new InvalidDataException("Nieprawidłowe pole ramki telemetrii.");
+            // Despite its name, `wire` holds the field number (key >> 3) and `kind` the wire type
+            // (low three bits), in the order Field expects.
+            var wire = (int)(key >> 3); var kind = (int)(key & 7);
+            field = kind switch
+            {
+                Varint => new(wire, kind, ReadVarint(), default),
+                Fixed64 => new(wire, kind, BinaryPrimitives.ReadUInt64LittleEndian(Take(8)), default),
+                Bytes => new(wire, kind, 0, Take(ReadVarint())),
+                Fixed32 => new(wire, kind, BinaryPrimitives.ReadUInt32LittleEndian(Take(4)), default),
+                _ => throw new InvalidDataException("Nieobsługiwane kodowanie pola telemetrii."),
+            };
+            return true;
+        }
+
+        private ReadOnlySpan<byte> Take(ulong length)
+        {
+            // Checking against the remaining length also makes the int casts below safe, since a
+            // huge ulong never reaches them.
+            if (length > (ulong)remaining.Length) throw new InvalidDataException("Przerwane pole ramki telemetrii.");
+            var value = remaining[..(int)length]; remaining = remaining[(int)length..]; return value;
+        }
+
+        private ulong ReadVarint()
+        {
+            ulong value = 0;
+            for (var shift = 0; shift <= 63; shift += 7)
+            {
+                // Running out mid-varint falls through to the throw below.
+                if (remaining.IsEmpty) break;
+                var b = remaining[0]; remaining = remaining[1..];
+                // A tenth byte may add only bit 63; anything larger would overflow 64 bits.
+                if (shift == 63 && b > 1) break;
+                value |= (ulong)(b & 0x7f) << shift;
+                if (b < 0x80) return value;
+            }
+            throw new InvalidDataException("Nieprawidłowa liczba w ramce telemetrii.");
+        }
+    }
+}

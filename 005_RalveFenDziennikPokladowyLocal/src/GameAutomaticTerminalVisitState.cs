@@ -1,0 +1,11 @@
+namespace RalveFen.DziennikPokladowy.Local;
+
+/// <summary>
+/// Values are implicit from zero, so inserting a member shifts those after it.
+/// </summary>
+public enum GameAutomaticTerminalVisitState
+{
+    Ended,
+    WaitingForJournal,
+    Current
+}

@@ -1,0 +1,16 @@
+namespace RalveFen.DziennikPokladowy.Local;
+
+/// <summary>
+/// Values are implicit from zero, so inserting a member shifts those after it.
+/// </summary>
+public enum GameSyncStatus
+{
+    Completed,
+    DevicePending,
+    DeviceUnavailable,
+    ConsentRequired,
+    RetryLater,
+    RequestRejected,
+    InvalidResponse,
+    Paused,
+}

@@ -1,0 +1,13 @@
+using RalveFen.Core.Events;
+
+namespace RalveFen.DziennikPokladowy.Logs;
+
+/// <summary>
+/// Record equality compares BoxSizesScu by array reference, not by contents.
+/// </summary>
+public sealed record MarketOfferLayout(
+    DateTimeOffset ObservedAt,
+    string ShopName,
+    string CommodityKey,
+    decimal[] BoxSizesScu
+) : GameEvent( ObservedAt );
