@@ -27,4 +27,9 @@ public sealed partial record HomeDashboardLayout
             FleetView is "auto" or "list" or "cards" or "links" &&
             PricesView is "list" or "cards" or "links";
     }
+
+    /// <summary>Every id must be a known widget, and none may repeat.</summary>
+    private static bool ValidIds(string[] ids) =>
+        ids.Length <= WidgetIds.Length && ids.All(id => WidgetIds.Contains(id)) &&
+        ids.Distinct().Count() == ids.Length;
 }

@@ -9,4 +9,5 @@ public enum GameCargoOperation
   InventoryRequested,
   CargoTransfer,
   FreightElevator,
+  Order,
 }

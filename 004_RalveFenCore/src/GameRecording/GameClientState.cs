@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json.Serialization;
 
-using RalveFen.Core.ClientLog;
 using RalveFen.Core.Trade;
 
 namespace RalveFen.Core.GameRecording;

@@ -8,4 +8,5 @@ public enum GameCrewRole
   OnFoot,
   Pilot,
   Crew,
+  CoPilot,
 }

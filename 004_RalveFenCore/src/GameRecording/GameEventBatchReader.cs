@@ -1,20 +1,9 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using RalveFen.Core.Game;
 using RalveFen.Core.Trade;
 
 namespace RalveFen.Core.GameRecording;
-
-/// <summary>
-/// Defines an explicit result in the ordered Game event receipt contract.
-/// </summary>
-public enum GameEventReceiptStatus
-{
-    Stored,
-    Replayed,
-    Updated
-}
 
 /// <summary>
 /// Defines an explicit result in the ordered Game event receipt contract.
@@ -117,7 +106,7 @@ public static class GameEventBatchReader
             if (envelope is null || envelope.InstallationId == Guid.Empty ||
                 !RequiredText(envelope.SessionId, 128) || envelope.ObservedAt == default ||
                 !RequiredText(envelope.Build?.Channel, 32) || envelope.Payload is null ||
-                !Enum.IsDefined(envelope.Source) || envelope.Source == GameEventSource.Unspecified)
+                !Enum.IsDefined(envelope.Source) || envelope.Source == GameEventSource.Unknown)
                 return new GameEventReadResult(id, GameEventReadStatus.InvalidEnvelope);
             return HasKnownShape(envelope)
                 ? new GameEventReadResult(id, GameEventReadStatus.Parsed, envelope)

@@ -13,4 +13,5 @@ public enum GameEventSource
   Uex,
   ScTradeTools,
   LocalProcess,
+  StarCitizenWiki,
 }

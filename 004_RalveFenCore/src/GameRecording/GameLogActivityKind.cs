@@ -93,4 +93,6 @@ public enum GameLogActivityKind
   /// New kinds belong after this member so that existing numeric values stay fixed.
   /// </summary>
   MissionRewardAnnounced,
+  AfkWarningNotice,
+  AfkKickNotice,
 }

@@ -134,5 +134,5 @@ public static class GameMarketProjection
     }
 
     private static bool IsProvider(GameEventSource source) =>
-        source is GameEventSource.UexCorp or GameEventSource.StarCitizenWiki;
+        source is GameEventSource.Uex or GameEventSource.StarCitizenWiki;
 }

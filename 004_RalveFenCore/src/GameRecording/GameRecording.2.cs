@@ -8,7 +8,8 @@ namespace RalveFen.Core.GameRecording;
 public enum GameRecordingGapReason
 {
     RecorderRestarted,
-    GameLogContinuityLost
+    GameLogContinuityLost,
+    ObservationConflict
 }
 
 public enum GameSessionChange

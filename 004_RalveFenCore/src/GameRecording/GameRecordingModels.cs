@@ -3,10 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace RalveFen.Core.GameRecording;
 
-public sealed record GameSessionLease(
-	int ProcessId,
-	DateTimeOffset Expires);
-
 public sealed record GameSessionLeaseSnapshot(
 	DateTimeOffset ReadAt,
 	GameSessionLease[] Sessions);
@@ -75,8 +71,8 @@ public static class GameTerminalEvidenceProtocol
 		and ({ Payload: GameMarketLayoutObserved }
 			or { Payload: GameCargoOperationObserved
 			{
-				Operation: GameCargoOperationKind.Order,
-				Status: GameCargoOperationStatus.Placed or GameCargoOperationStatus.Accepted
+				Operation: GameCargoOperation.Order,
+				Status: GameCargoOperationStatus.Observed or GameCargoOperationStatus.Confirmed
 			} });
 
 	/// <summary>
@@ -110,19 +106,6 @@ public sealed record GameTerminalCapturePolicy
 				<= GameTerminalEvidenceProtocol.MaximumFramesPerVisit;
 }
 
-public enum GameEventSource
-{
-	GameLog,
-	Executor
-}
-
-public enum GameCargoUnit
-{
-	Scu,
-	CentiScu,
-	Boxes
-}
-
 public sealed record GameCargoQuantity(
 	decimal Amount,
 	GameCargoUnit Unit)
@@ -141,12 +124,6 @@ public sealed record GameCargoQuantity(
 public sealed record GameCargoBoxes(
 	decimal SizeInScu,
 	int Count);
-
-public enum GamePriceKind
-{
-	Wallet,
-	PerUnitAuec
-}
 
 public sealed record GamePrice(
 	decimal Auec,

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using RalveFen.Core.Game;
 
 namespace RalveFen.Core.GameRecording;
 

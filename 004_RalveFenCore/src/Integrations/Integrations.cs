@@ -1,11 +1,5 @@
 namespace RalveFen.Core.Integrations;
 
-/// <summary>
-/// Pending is the zero value, so a default-initialized state reads as Pending. Uncertain is an
-/// outcome separate from both Confirmed and Rejected.
-/// </summary>
-public enum DeliveryState { Pending, Confirmed, Uncertain, Rejected }
-
 public interface IDataSource<T>
 {
     string SourceId { get; }

@@ -1,4 +1,3 @@
-using RalveFen.Core.Domains;
 
 namespace RalveFen.Core.Reading;
 

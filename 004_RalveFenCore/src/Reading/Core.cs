@@ -21,7 +21,7 @@ public sealed record ReadingDiscussionSyncPolicy(Guid Version, bool Enabled = fa
 }
 /// <summary>Request state for the private article desk.</summary>
 public sealed record ReadingDeskQuery(int Page= 1, string? Search=null, string? Source=null, string? State=null,
- string? Category=null, string Sort=DefaultSort, string? Author=null, bool ReadyOnly=false)
+ string? Category=null, string Sort=ReadingDeskQuery.DefaultSort, string? Author=null, bool ReadyOnly=false)
 {
  /// <summary>Fixed browser page size.</summary>
  public const int PageSize=10;

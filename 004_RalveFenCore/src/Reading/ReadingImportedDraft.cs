@@ -1,4 +1,3 @@
-using RalveFen.Core.Discourse;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 

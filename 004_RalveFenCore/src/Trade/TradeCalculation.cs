@@ -63,7 +63,7 @@ public sealed record TradeCalculationInput(
 		return new TradeCalculationLine(amount, purchase, sale, margin, extra, margin - extra);
 	}
 
-    internal static decimal? ItemAmount(TradeCostItem item, decimal amount, decimal? shareBase) => item.Unit switch
+    internal static decimal? ItemAmount(TradeCostItem item, decimal amount, decimal? shareBase = null) => item.Unit switch
     {
         TradeExtraCostUnit.PerTrade => item.Value,
         TradeExtraCostUnit.PerScu => item.Value * amount,

@@ -68,8 +68,8 @@ public sealed record TradeQuery(
 		Amount is >= 0 and <= MaximumAmount &&
 		System >= 0 &&
 		(Box == 0 || BoxSizes.Contains(Box)) &&
-		Direction is TradeDirection.Buy or TradeDirection.Sell &&
-		Order is TradeOfferOrder.Profit or TradeOfferOrder.Purchase or TradeOfferOrder.Sale or TradeOfferOrder.Distance &&
+		Direction is TradeDirection.PlayerBuys or TradeDirection.PlayerSells &&
+		Order is TradeOfferOrder.Default or TradeOfferOrder.UnitPrice or TradeOfferOrder.AvailableQuantity or TradeOfferOrder.PriceUpdate &&
 		(Scope is null || Scope.CanSelect()) &&
 		(CatalogCommodityId is null || (CatalogCommodityId is > 0 && Commodity == 0)) &&
 		(CatalogSystemId is null || (CatalogSystemId is > 0 && CatalogCommodityId is not null && System == 0));

@@ -29,18 +29,18 @@ public sealed record TradeOffer(
 	public string? GameVersion { get; init; }
 	public string? PriceSource { get; init; }
 	public DateTimeOffset? PriceReportedAt { get; init; }
-	[System.Text.Json.Serialization.JsonIgnore(
-		Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+	[global::System.Text.Json.Serialization.JsonIgnore(
+		Condition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
 	)]
 	public DateTimeOffset? LatestPlayerReportAt { get; init; }
-	[System.Text.Json.Serialization.JsonIgnore(
-		Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+	[global::System.Text.Json.Serialization.JsonIgnore(
+		Condition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
 	)]
 	public TradeObservedPrice? RecentExecution { get; init; }
 	public RalveFen.Core.GameRecording.GamePriceKind? PriceKind { get; init; }
 	public RalveFen.Core.GameRecording.GameEvidenceKind? PriceEvidenceKind { get; init; }
-	[System.Text.Json.Serialization.JsonIgnore(
-		Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+	[global::System.Text.Json.Serialization.JsonIgnore(
+		Condition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
 	)]
 	public string? RecorderPreviewName { get; init; }
 	public string? DemandSource { get; init; }
@@ -51,8 +51,8 @@ public sealed record TradeOffer(
 	public DateTimeOffset? StockReportedAt { get; init; }
 	public TradeOfferQuote[] Quotes { get; init; } = Array.Empty<TradeOfferQuote>();
 	public TradeScopedMarketQuote[] RalveFenObservations { get; init; } = Array.Empty<TradeScopedMarketQuote>();
-	[System.Text.Json.Serialization.JsonIgnore(
-		Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+	[global::System.Text.Json.Serialization.JsonIgnore(
+		Condition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
 	)]
 	public TradeTerminalReading? TerminalReading { get; init; }
 	public TradeRecorderEvidence[] RecorderEvidence { get; init; } =
@@ -67,7 +67,7 @@ public sealed record TradeOffer(
 	/// <summary>
 	/// A stale recent execution does not count as a player update.
 	/// </summary>
-	[System.Text.Json.Serialization.JsonIgnore]
+	[global::System.Text.Json.Serialization.JsonIgnore]
 	public bool HasPlayerUpdate =>
 		PriceSource == "RalveFen"
 		|| StockSource == "RalveFen"
@@ -76,9 +76,9 @@ public sealed record TradeOffer(
 		|| RecentExecution is { Stale: false }
 		|| RecorderEvidence.Length > 0
 		|| TerminalReading is not null;
-	[System.Text.Json.Serialization.JsonIgnore]
+	[global::System.Text.Json.Serialization.JsonIgnore]
 	public DateTimeOffset? SelectedPriceAt => PriceReportedAt ?? ReportedAt;
-	[System.Text.Json.Serialization.JsonIgnore]
+	[global::System.Text.Json.Serialization.JsonIgnore]
 	public TradeTerminalReading? CalculationTerminalReading
 	{
 		get
@@ -105,7 +105,7 @@ public sealed record TradeOffer(
 		CalculationTerminalReading is { } terminal
 			? terminal.CapturedAt
 			: SelectedPriceAt;
-	[System.Text.Json.Serialization.JsonIgnore]
+	[global::System.Text.Json.Serialization.JsonIgnore]
 	public TradeRecorderEvidence? AppliedExecution
 	{
 		get
