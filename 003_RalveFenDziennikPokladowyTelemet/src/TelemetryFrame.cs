@@ -81,9 +81,9 @@ internal readonly record struct TelemetryFrame(
         var locomotion = Text(actor, "locomotion");
 
         // Being on foot or in EVA takes precedence over crewRole, so a pilot who steps out reads
-        // as Boarding.
+        // as OnFoot.
         return locomotion is "ACTOR_LOCOMOTION_STATE_ON_FOOT" or "ACTOR_LOCOMOTION_STATE_EVA"
-            ? GameCrewRole.Boarding
+            ? GameCrewRole.OnFoot
             : Text(actor, "crewRole") switch
             {
                 "ACTOR_CREW_ROLE_PILOT" => GameCrewRole.Pilot,
@@ -118,9 +118,9 @@ internal readonly record struct TelemetryFrame(
 
     private static GameLandingGearState? ReadGear(string? state) => state switch
     {
-        "VEHICLE_COMPONENT_DEPLOYMENT_STATE_RETRACTED" => GameLandingGearState.Up,
-        "VEHICLE_COMPONENT_DEPLOYMENT_STATE_DEPLOYING" => GameLandingGearState.Lowering,
-        "VEHICLE_COMPONENT_DEPLOYMENT_STATE_DEPLOYED" => GameLandingGearState.Down,
+        "VEHICLE_COMPONENT_DEPLOYMENT_STATE_RETRACTED" => GameLandingGearState.Retracted,
+        "VEHICLE_COMPONENT_DEPLOYMENT_STATE_DEPLOYING" => GameLandingGearState.Deploying,
+        "VEHICLE_COMPONENT_DEPLOYMENT_STATE_DEPLOYED" => GameLandingGearState.Deployed,
         "VEHICLE_COMPONENT_DEPLOYMENT_STATE_RETRACTING" => GameLandingGearState.Retracting,
         _ => null,
     };

@@ -73,7 +73,7 @@ public sealed class TelemetryLiveSource
                     if (connected != false && !ct.IsCancellationRequested)
                     {
                         DateTimeOffset observed = clock.MarkGap();
-                        foreach (var item in samples.Accept(observed, null, inGap: true))
+                        foreach (var item in samples.Accept(observed, null, disconnected: true))
                             yield return item;
                         yield return Availability(observed, false);
                         connected = false;

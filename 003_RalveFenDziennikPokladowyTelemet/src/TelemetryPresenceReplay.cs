@@ -82,7 +82,7 @@ public static class TelemetryPresenceReplay
             observed,
             payload,
         })));
-        return new(identity, context.InstallationId, context.SessionId, observed, context.Build, GameEventSource.LiveTelemetry, null, payload);
+        return new(identity, context.InstallationId, context.SessionId, observed, context.Build, GameEventSource.LocalTelemetry, null, payload);
     }
 
     private static string? ReadBoundedLine(TextReader reader)
@@ -138,12 +138,12 @@ public static class TelemetryPresenceReplay
                     {
                         if (nullableActivity is { } activity)
                         {
-                            // Any activity ends flight continuity. Waking, hospital, reborn and
-                            // incapacitated also clear role and vehicle.
+                            // Any activity ends flight continuity. Spawning, death, respawning and
+                            // being downed also clear role and vehicle.
                             flight.Reset();
-                            if (activity == GameCharacterActivity.Waking ||
-                                activity is GameCharacterActivity.InHospital or
-                                GameCharacterActivity.Reborn or GameCharacterActivity.Incapacitated)
+                            if (activity == GameCharacterActivity.Spawned ||
+                                activity is GameCharacterActivity.Died or
+                                GameCharacterActivity.Respawned or GameCharacterActivity.Downed)
                                 presence.Reset();
                             yield return Envelope(replayContext, observed, new GameCharacterActivityObserved(activity, ordinal), "telemetry-character-activity");
                         }
@@ -329,7 +329,7 @@ public static class TelemetryPresenceReplay
             if (vehicle is { } currentVehicle && observed - currentVehicle.ObservedAt >= Expiry)
                 vehicle = null;
 
-            var activeVehicle = role is GameCrewRole.Captain or GameCrewRole.Pilot ? vehicle : null;
+            var activeVehicle = role is GameCrewRole.CoPilot or GameCrewRole.Pilot ? vehicle : null;
             var payload = new GamePilotObserved(activeVehicle?.Ship, role, activeVehicle?.Engines, activeVehicle?.Landed);
             // Worked example: last emission at 0 s and actor and ship seen at 35 s gives a
             // heartbeat at 35 s. A passenger needs no ship.

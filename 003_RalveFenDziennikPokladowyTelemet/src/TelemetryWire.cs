@@ -47,8 +47,7 @@ internal static class TelemetryWire
         // Role 1 or 2 means Pilot whatever the activity; otherwise the activity decides.
         var parsedRole = role is 1 or 2 ? GameCrewRole.Pilot : activity switch
         {
-            1 => GameCrewRole.Engineer,
-            2 or 3 => GameCrewRole.GunnerTurret,
+            1 or 2 or 3 => GameCrewRole.Crew,
             _ => (GameCrewRole?)null,
         };
         return new TelemetryActor(parsedRole, index);
@@ -119,9 +118,9 @@ internal static class TelemetryWire
             activities ??= [];
             activities.Add(ReadScalar(field.Data, 1) switch
             {
-                1 => GameCharacterActivity.None, 2 => GameCharacterActivity.Operative,
-                3 => GameCharacterActivity.Private, 4 => GameCharacterActivity.SpecialistFirstClass,
-                5 => GameCharacterActivity.SeniorSpecialist, 6 => GameCharacterActivity.Officer,
+                1 => GameCharacterActivity.Spawned, 2 => GameCharacterActivity.Died,
+                3 => GameCharacterActivity.EnteredSeat, 4 => GameCharacterActivity.LeftSeat,
+                5 => GameCharacterActivity.Respawned, 6 => GameCharacterActivity.Downed,
                 _ => null,
             });
         }

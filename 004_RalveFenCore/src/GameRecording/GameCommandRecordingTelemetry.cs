@@ -3,7 +3,7 @@ namespace RalveFen.Core.GameRecording;
 public sealed record GameCargoOperationObserved(
     GameCargoOperation Operation,
     GameCargoOperationStatus Status,
-    string FailureCode) : GameEventPayload;
+    string? FailureCode = null) : GameEventPayload;
 
 public sealed record GameFreightElevatorObserved(
     GameFreightElevatorStage Stage,

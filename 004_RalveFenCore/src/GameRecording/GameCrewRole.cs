@@ -9,4 +9,5 @@ public enum GameCrewRole
   Pilot,
   Crew,
   CoPilot,
+  Passenger,
 }

@@ -9,8 +9,8 @@ public sealed record GameEventEnvelope(
     DateTimeOffset ObservedAt,
     GameBuild Build,
     GameEventSource Source,
-    GamePlaceContext Place,
-    GameEventPayload Payload)
+    GamePlaceContext? Place = null,
+    GameEventPayload Payload = null!)
 {
     public const int CurrentSchemaVersion = 1;
 

@@ -22,5 +22,5 @@ public sealed record GameEntityReference(
 }
 
 public sealed record GameMarketScope(
-    string Region,
-    string Shard);
+    string? Region = null,
+    string? Shard = null);

@@ -4,5 +4,5 @@ namespace RalveFen.Core.GameRecording;
 // only set when the session closes for a known reason.
 public sealed record GameSessionObserved(
     GameSessionChange Change,
-    GameMarketScope Scope,
+    GameMarketScope? Scope = null,
     GameSessionEndReason? EndReason = null) : GameEventPayload;

@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 
-using RalveFen.Core.Events;
 
 namespace RalveFen.DziennikPokladowy.Logs;
 

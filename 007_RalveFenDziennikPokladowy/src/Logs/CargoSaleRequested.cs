@@ -1,6 +1,5 @@
 using System;
 
-using RalveFen.Core.Events;
 
 namespace RalveFen.DziennikPokladowy.Logs;
 

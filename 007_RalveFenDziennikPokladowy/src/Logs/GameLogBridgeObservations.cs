@@ -48,7 +48,7 @@ internal static partial class GameLogBridgeObservations
         )
             return new JournalLogObserved(
                 observedAt,
-                GameLogActivityKind.QuantumFuelRequested
+                GameLogActivityKind.QuantumFuelCalculationRequested
             );
         if (
             message.StartsWith(InsuranceRequest.AsSpan(), StringComparison.Ordinal)
@@ -63,14 +63,14 @@ internal static partial class GameLogBridgeObservations
                 message[InsuredShips.Length..],
                 InsuredShipsPattern(),
                 observedAt,
-                GameLogActivityKind.InsuranceEntitlementsReceived
+                GameLogActivityKind.InsuredShipListFetched
             );
         if (message.StartsWith(OwnedShips.AsSpan(), StringComparison.Ordinal))
             return ReadCount(
                 message[OwnedShips.Length..],
                 OwnedShipsPattern(),
                 observedAt,
-                GameLogActivityKind.OwnedShipsReceived
+                GameLogActivityKind.OwnedShipListLoaded
             );
         if (
             message.StartsWith(Join.AsSpan(), StringComparison.Ordinal)
@@ -78,7 +78,7 @@ internal static partial class GameLogBridgeObservations
         )
             return new JournalLogObserved(
                 observedAt,
-                GameLogActivityKind.OnlineSessionJoined
+                GameLogActivityKind.PersistentUniverseConnectionRequested
             );
         // A missing code, zero, or a five-digit code above 65535 yields null. A failed match
         // leaves the group empty, so the parse fails rather than throwing.
@@ -94,7 +94,7 @@ internal static partial class GameLogBridgeObservations
                 && value is > 0
                 ? new JournalLogObserved(
                     observedAt,
-                    GameLogActivityKind.GamePopupOpened,
+                    GameLogActivityKind.GameErrorPopupOpened,
                     value
                 )
                 : null;
@@ -117,7 +117,7 @@ internal static partial class GameLogBridgeObservations
                 )
                 ? new JournalLogObserved(
                     observedAt,
-                    GameLogActivityKind.GameSystemQuitRequested,
+                    GameLogActivityKind.ClientQuitRequested,
                     code
                 )
                 : null;
@@ -126,7 +126,7 @@ internal static partial class GameLogBridgeObservations
         return body.SequenceEqual(Crash.AsSpan())
             ? new JournalLogObserved(
                 observedAt,
-                GameLogActivityKind.GameCrashHandlerInvoked
+                GameLogActivityKind.ClientCrashHandlerStarted
             )
             : null;
     }

@@ -50,7 +50,7 @@ internal static partial class GameLogCargoObservations
             )
                 return new JournalLogObserved(
                     observedAt,
-                    GameLogActivityKind.MissionRewardAwarded,
+                    GameLogActivityKind.MissionRewardAnnounced,
                     amount
                 );
         }

@@ -112,7 +112,7 @@ internal sealed class GameLogCorrelation(
                     "pickup" => GameMissionObjectiveKind.Pickup,
                     "dropoff" => GameMissionObjectiveKind.Dropoff,
                     "phase" => GameMissionObjectiveKind.Phase,
-                    _ => GameMissionObjectiveKind.Unknown,
+                    _ => GameMissionObjectiveKind.Other,
                 },
                 marker.State
             )

@@ -81,7 +81,7 @@ public static class GameLogEnvelopeReplay
         }
         return new GameEventEnvelope(eventId, context.InstallationId,
             context.SessionId, gameEvent.ObservedAt, context.Build,
-            GameEventSource.ClientLog, place, payload);
+            GameEventSource.GameLog, place, payload);
     }
     /// <summary>
     /// Unrecognised events yield (null, null), as do freight elevator stages not listed and
@@ -91,14 +91,14 @@ public static class GameLogEnvelopeReplay
     private static (GameEventPayload? Payload, GamePlaceContext? Place) Translate(GameEvent gameEvent)
         => gameEvent switch
         {
-            CargoPurchaseRequested purchase => (Transaction(TradeDirection.Buy,
+            CargoPurchaseRequested purchase => (Transaction(TradeDirection.PlayerBuys,
                 purchase.ResourceGuid, purchase.ObservedAt, new GameCargoQuantity(
                     purchase.LoggedQuantityCentiScu, GameCargoUnit.CentiScu),
                 purchase.TotalAuec, purchase.AutoLoading, purchase.Boxes), AtShop(purchase.ShopName)),
-            CargoSaleRequested sale => (Transaction(TradeDirection.Sell,
+            CargoSaleRequested sale => (Transaction(TradeDirection.PlayerSells,
                 sale.ResourceGuid, sale.ObservedAt, new GameCargoQuantity(
                     sale.LoggedQuantity, sale.QuantityScu.HasValue ? GameCargoUnit.Scu
-                        : sale.QuantityItems.HasValue ? GameCargoUnit.Item : GameCargoUnit.Unspecified),
+                        : sale.QuantityItems.HasValue ? GameCargoUnit.Entity : GameCargoUnit.Unknown),
                 sale.TotalAuec, sale.AutoLoading, sale.Boxes), AtShop(sale.ShopName)),
             MarketOfferLayout layout => (new GameMarketLayoutObserved(new GameEntityReference(
                 "game-commodity-layout", layout.CommodityKey), layout.BoxSizesScu),
@@ -121,18 +121,19 @@ public static class GameLogEnvelopeReplay
             JournalLogObserved journal => (new GameLogActivityObserved(
                 journal.Activity, journal.Value), null),
             LocationInventoryRequested inventory => (new GameCargoOperationObserved(
-                GameCargoOperation.OpenInventory, GameCargoOperationStatus.Completed), new GamePlaceContext(
+                GameCargoOperation.InventoryRequested, GameCargoOperationStatus.Confirmed), new GamePlaceContext(
                 new GameEntityReference("game-inventory", inventory.LocationKey),
                 null, null)),
-            RouteCalculated route => (new GameJourneyObserved(GameJourneyChange.RouteCalculated,
+            RouteCalculated route => (new GameJourneyObserved(GameJourneyChange.RoutePlanned,
                 new GameEntityReference("game-destination", route.DestinationKey)), null),
             QuantumArrived => (new GameJourneyObserved(GameJourneyChange.QuantumArrived, null), null),
             ElevatorTransferRejected rejected => (new GameCargoOperationObserved(
-                GameCargoOperation.FreightElevatorTransfer, GameCargoOperationStatus.Rejected,
+                GameCargoOperation.FreightElevator, GameCargoOperationStatus.Rejected,
                 rejected.Reason), null),
             FreightElevatorLogObserved elevator when elevator.Stage
-                is GameFreightElevatorStage.TradeStarted or GameFreightElevatorStage.StackDisplaced
-                or GameFreightElevatorStage.StackHandled => (new GameFreightElevatorObserved(
+                is GameFreightElevatorStage.StackSplitRequested or GameFreightElevatorStage.StackSplitSucceeded
+                or GameFreightElevatorStage.UnstowRequested or GameFreightElevatorStage.PlatformRaising
+                or GameFreightElevatorStage.PlatformOpenIdle => (new GameFreightElevatorObserved(
                     elevator.Stage, elevator.SplitCount, elevator.RemainingStackCount,
                     elevator.RequestEntityCount), null),
             MissionAcceptedLogObserved { LocalMissionId: var missionId }
@@ -155,23 +156,24 @@ public static class GameLogEnvelopeReplay
     private static string? ResultCode(string? raw)
         => GameVehicleCargoReadFailed.IsResultCode(raw) ? raw : null;
     /// <summary>
-    /// The total is recorded as a sticker price at observedAt. Handling stays null when
+    /// The total is recorded as the requested amount at observedAt. Handling stays null when
     /// auto-loading is unknown.
     /// </summary>
     private static GameTradeTransaction Transaction(TradeDirection direction, Guid resourceGuid,
         DateTimeOffset observedAt, GameCargoQuantity quantity, decimal requestedTotal,
         bool? autoLoading, CargoBoxes[] boxes)
     {
-        var transaction = new GameTradeTransaction(direction,
+        return new GameTradeTransaction(direction,
             new GameEntityReference("game-resource",
                 resourceGuid.ToString("D")), GameTradeStatus.Requested)
-        { RequestedQuantity = quantity };
-        transaction.RequestedTotal = new GameMeasurement<GamePrice>(
-            new GamePrice(requestedTotal, GamePriceKind.Sticker, null), observedAt,
-            new(GameEventSource.ClientLog, GameEvidenceKind.Operation, []));
-        transaction.Handling = autoLoading is bool loading ? loading ? GameCargoHandling.AutoLoad : GameCargoHandling.Manual : null;
-        transaction.Boxes = Boxes(boxes);
-        return transaction;
+        {
+            RequestedQuantity = quantity,
+            RequestedTotal = new GameMeasurement<GamePrice>(
+                new GamePrice(requestedTotal, GamePriceKind.RequestedAmount, null), observedAt,
+                new(GameEventSource.GameLog, GameEvidenceKind.LogEvent, [])),
+            Handling = autoLoading is bool loading ? loading ? GameCargoHandling.Automatic : GameCargoHandling.Manual : null,
+            Boxes = Boxes(boxes)
+        };
     }
     /// <summary>
     /// All or nothing: an empty list, or any count that is fractional or above int.MaxValue, gives

@@ -115,7 +115,7 @@ public static partial class GameLogEvents
                 && StackSplitCounts().Match(nativeMethod.ToString()) is { Success: true } split
                 && ParseGameInteger(split.Groups["split"].ValueSpan) is { } splitQuantity && splitQuantity > 0
                 && ParseGameInteger(split.Groups["remaining"].ValueSpan) is { } remainingQuantity && remainingQuantity >= 0)
-                return new FreightElevatorLogObserved(observedAt, GameFreightElevatorStage.StackSizeChangedEvent, splitQuantity, remainingQuantity);
+                return new FreightElevatorLogObserved(observedAt, GameFreightElevatorStage.StackSplitRequested, splitQuantity, remainingQuantity);
             if (nativeMethod.StartsWith("RmTokenSplitItemStackResult>", StringComparison.Ordinal)
                 && nativeMethod.Contains(" - SplitItemStack Success for ", StringComparison.Ordinal)
                 && nativeMethod.Contains(" - Updating bindings", StringComparison.Ordinal))
@@ -123,7 +123,7 @@ public static partial class GameLogEvents
             if (nativeMethod.StartsWith("FillUnstowRequest>", StringComparison.Ordinal)
                 && TransferEntityCount().Match(nativeMethod.ToString()) is { Success: true } transfer
                 && ParseGameInteger(transfer.Groups["entities"].ValueSpan) is { } transferEntities && transferEntities > 0)
-                return new FreightElevatorLogObserved(observedAt, GameFreightElevatorStage.TransferRequested, TransferEntityCount: transferEntities);
+                return new FreightElevatorLogObserved(observedAt, GameFreightElevatorStage.UnstowRequested, RequestEntityCount: transferEntities);
             return null;
         }
 

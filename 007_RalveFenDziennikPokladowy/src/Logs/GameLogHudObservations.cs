@@ -17,49 +17,49 @@ internal static partial class GameLogHudObservations
     /// </summary>
     private static readonly (string Marker, GameLogActivityKind Activity)[] FixedNotices =
     [
-        ("Contract Failed:", GameLogActivityKind.ContractFailed),
+        ("Contract Failed:", GameLogActivityKind.ContractFailedNotice),
         ("Contract Available:", GameLogActivityKind.ContractAvailable),
-        ("Contract Shared:", GameLogActivityKind.ContractReceived),
-        ("Contract Withdrawn:", GameLogActivityKind.ContractExpired),
-        ("Objective Failed:", GameLogActivityKind.ObjectiveFailed),
-        ("Objective Withdrawn:", GameLogActivityKind.ObjectiveExpired),
-        ("Journal Entry Added: Jurisdiction:", GameLogActivityKind.JurisdictionEntered),
-        ("Journal Entry Added:", GameLogActivityKind.ContactInformationAdded),
-        ("Entering Armistice Zone", GameLogActivityKind.ArmisticeEntered),
-        ("Leaving Armistice Zone", GameLogActivityKind.ArmisticeExited),
-        ("Exiting Armistice Zone", GameLogActivityKind.ArmisticeExited),
-        ("Entered Monitored Space", GameLogActivityKind.MonitoredSpaceEntered),
-        ("Exited Monitored Space", GameLogActivityKind.MonitoredSpaceExited),
-        ("Monitored Space Down", GameLogActivityKind.MonitoredSpaceDown),
-        ("Monitored Space Restored", GameLogActivityKind.MonitoredSpaceRestored),
-        ("Entering Private Property", GameLogActivityKind.PrivatePropertyEntered),
-        ("Leaving Private Property", GameLogActivityKind.PrivatePropertyExited),
-        ("Restricted Area", GameLogActivityKind.RestrictedAreaEntered),
-        ("Leaving Restricted Area", GameLogActivityKind.RestrictedAreaExited),
-        ("Hangar Request Completed", GameLogActivityKind.HangarCompleted),
-        ("Low Fuel", GameLogActivityKind.FuelLow),
+        ("Contract Shared:", GameLogActivityKind.ContractShared),
+        ("Contract Withdrawn:", GameLogActivityKind.ContractWithdrawnNotice),
+        ("Objective Failed:", GameLogActivityKind.ObjectiveFailedNotice),
+        ("Objective Withdrawn:", GameLogActivityKind.ObjectiveWithdrawnNotice),
+        ("Journal Entry Added: Jurisdiction:", GameLogActivityKind.JurisdictionNotice),
+        ("Journal Entry Added:", GameLogActivityKind.GameJournalEntryAdded),
+        ("Entering Armistice Zone", GameLogActivityKind.EnteredArmisticeZone),
+        ("Leaving Armistice Zone", GameLogActivityKind.LeftArmisticeZone),
+        ("Exiting Armistice Zone", GameLogActivityKind.LeftArmisticeZone),
+        ("Entered Monitored Space", GameLogActivityKind.EnteredMonitoredSpace),
+        ("Exited Monitored Space", GameLogActivityKind.LeftMonitoredSpace),
+        ("Monitored Space Down", GameLogActivityKind.MonitoringDown),
+        ("Monitored Space Restored", GameLogActivityKind.MonitoringRestored),
+        ("Entering Private Property", GameLogActivityKind.EnteredPrivateProperty),
+        ("Leaving Private Property", GameLogActivityKind.LeftPrivateProperty),
+        ("Restricted Area", GameLogActivityKind.EnteredRestrictedArea),
+        ("Leaving Restricted Area", GameLogActivityKind.LeftRestrictedArea),
+        ("Hangar Request Completed", GameLogActivityKind.HangarReady),
+        ("Low Fuel", GameLogActivityKind.LowFuel),
         ("Vehicle Impounded:", GameLogActivityKind.VehicleImpounded),
-        ("Quantum Travel Calibration Started", GameLogActivityKind.QuantumCalibrationStarted),
-        ("Quantum Travel Calibration Complete", GameLogActivityKind.QuantumCalibrationComplete),
+        ("Quantum Travel Calibration Started", GameLogActivityKind.PartyQuantumCalibrationStarted),
+        ("Quantum Travel Calibration Complete", GameLogActivityKind.PartyQuantumCalibrationCompleted),
         ("CrimeStat Rating Increased", GameLogActivityKind.CrimeStatIncreased),
         ("Crime Committed:", GameLogActivityKind.CrimeCommitted),
-        ("Transaction Complete", GameLogActivityKind.TransactionCompleted),
-        ("A Refinery Work Order has been Completed at", GameLogActivityKind.RefineryCompleted),
+        ("Transaction Complete", GameLogActivityKind.TransactionNotice),
+        ("A Refinery Work Order has been Completed at", GameLogActivityKind.RefineryOrderCompleted),
         ("Received Blueprint:", GameLogActivityKind.BlueprintReceived),
-        ("Item Bricking Initiated: Your", GameLogActivityKind.ItemBrickingStarted),
+        ("Item Bricking Initiated: Your", GameLogActivityKind.ItemBricking),
         ("Item Bricked: Your", GameLogActivityKind.ItemBricked),
-        ("Incapacitated", GameLogActivityKind.CharacterIncapacitated),
-        ("Standby, Local Emergency Services", GameLogActivityKind.RescueStandby),
-        ("Party Launch Initiated by party leader", GameLogActivityKind.PartyLaunchInitiated),
-        ("Party Launch Notifications sent", GameLogActivityKind.PartyLaunchNotified),
-        ("Party Launch Join queue canceled by party leader", GameLogActivityKind.PartyLaunchWithdrawn),
+        ("Incapacitated", GameLogActivityKind.IncapacitationNotice),
+        ("Standby, Local Emergency Services", GameLogActivityKind.EmergencyServicesEnRoute),
+        ("Party Launch Initiated by party leader", GameLogActivityKind.PartyLaunchStarted),
+        ("Party Launch Notifications sent", GameLogActivityKind.PartyLaunchInvitesSent),
+        ("Party Launch Join queue canceled by party leader", GameLogActivityKind.PartyLaunchCancelled),
         ("Party Launch Accepted", GameLogActivityKind.PartyLaunchAccepted),
         ("You have created party", GameLogActivityKind.PartyCreated),
-        ("You have joined party", GameLogActivityKind.PartyJoined),
-        ("You have left the party", GameLogActivityKind.PartyLeft),
-        ("You have been kicked from the party", GameLogActivityKind.PartyKicked),
+        ("You have joined party", GameLogActivityKind.JoinedParty),
+        ("You have left the party", GameLogActivityKind.LeftParty),
+        ("You have been kicked from the party", GameLogActivityKind.KickedFromParty),
         ("Party Disbanded", GameLogActivityKind.PartyDisbanded),
-        ("Joining Session Failed", GameLogActivityKind.MultiplayerSessionJoinFailed)
+        ("Joining Session Failed", GameLogActivityKind.JoinSessionFailed)
     ];
 
     private const StringComparison MatchText = StringComparison.OrdinalIgnoreCase;
@@ -176,13 +176,13 @@ internal static partial class GameLogHudObservations
         if (text.StartsWith(joinedPrefix.AsSpan(), StringComparison.OrdinalIgnoreCase)
             && IsChannel(text[joinedPrefix.Length..], out var joined))
         {
-            return joined ? GameLogActivityKind.CrewChannelJoined : GameLogActivityKind.ChannelJoined;
+            return joined ? GameLogActivityKind.JoinedShipChannel : GameLogActivityKind.JoinedChannel;
         }
 
         if (text.StartsWith(leftPrefix.AsSpan(), StringComparison.OrdinalIgnoreCase)
             && IsChannel(text[leftPrefix.Length..], out var left))
         {
-            return left ? GameLogActivityKind.CrewChannelLeft : GameLogActivityKind.ChannelLeft;
+            return left ? GameLogActivityKind.LeftShipChannel : GameLogActivityKind.LeftChannel;
         }
 
         return null;
@@ -210,16 +210,16 @@ internal static partial class GameLogHudObservations
             var membership = AfterName(text["New Member Joined ".Length..]);
             // The channel form must be tested before the plain "has joined" label, because
             // StartsWithLabel also accepts "has joined channel" (a space follows). A non-crew
-            // channel join returns null and never becomes FriendJoined.
+            // channel join returns null and never becomes PartyMemberJoinedNotice.
             if (membership.StartsWith("has joined channel '".AsSpan(), StringComparison.OrdinalIgnoreCase))
             {
                 const string channel = "has joined channel '";
                 return IsChannel(membership[channel.Length..], out var crew) && crew
-                    ? GameLogActivityKind.CrewMemberJoined
+                    ? GameLogActivityKind.PartyMemberBoardedNotice
                     : null;
             }
 
-            return StartsWithLabel(membership, "has joined") ? GameLogActivityKind.FriendJoined : null;
+            return StartsWithLabel(membership, "has joined") ? GameLogActivityKind.PartyMemberJoinedNotice : null;
         }
 
         if (text.StartsWith("Member Left ".AsSpan(), StringComparison.OrdinalIgnoreCase))
@@ -233,11 +233,11 @@ internal static partial class GameLogHudObservations
             if (channel > 0)
             {
                 return IsChannel(membership[channel..], out var crew) && crew
-                    ? GameLogActivityKind.CrewMemberLeft
+                    ? GameLogActivityKind.PartyMemberDisembarkedNotice
                     : null;
             }
 
-            return StartsWithLabel(membership, "has left") ? GameLogActivityKind.FriendLeft : null;
+            return StartsWithLabel(membership, "has left") ? GameLogActivityKind.PartyMemberLeftNotice : null;
         }
 
         if (text.StartsWith("Party ".AsSpan(), StringComparison.OrdinalIgnoreCase))
@@ -247,15 +247,15 @@ internal static partial class GameLogHudObservations
             // checks.
             var watched = AfterName(text["Party ".Length..]).TrimEnd('.');
             if (watched.Equals("connected".AsSpan(), StringComparison.OrdinalIgnoreCase))
-                return GameLogActivityKind.FriendConnected;
+                return GameLogActivityKind.PartyMemberOnlineNotice;
             if (watched.Equals("disconnected".AsSpan(), StringComparison.OrdinalIgnoreCase))
-                return GameLogActivityKind.FriendDisconnected;
+                return GameLogActivityKind.PartyMemberOfflineNotice;
         }
 
         if (text.StartsWith("Initiated by ".AsSpan(), StringComparison.OrdinalIgnoreCase)
             && StartsWithLabel(AfterName(text["Initiated by ".Length..]), "Party Launching"))
         {
-            return GameLogActivityKind.PartyLaunchInitiated;
+            return GameLogActivityKind.PartyLaunchStarted;
         }
 
         if (text.StartsWith("New Party Leader ".AsSpan(), StringComparison.OrdinalIgnoreCase)
@@ -280,13 +280,13 @@ internal static partial class GameLogHudObservations
             return GameLogActivityKind.FriendRequestReceived;
 
         if (StartsWithLabel(rest, "has started to QT to your current location"))
-            return GameLogActivityKind.TorpedoQuantumStarted;
+            return GameLogActivityKind.PartyJumpingToYou;
 
         // The text is already trimmed, so " against you" must end the notice.
         if (rest.StartsWith("committed ".AsSpan(), StringComparison.OrdinalIgnoreCase)
             && rest.EndsWith(" against you".AsSpan(), StringComparison.OrdinalIgnoreCase))
         {
-            return GameLogActivityKind.MeleeAttackReceived;
+            return GameLogActivityKind.CrimeAgainstYou;
         }
 
         return null;
@@ -314,7 +314,7 @@ internal static partial class GameLogHudObservations
             return WithValue(RewardsPattern(), text, observedAt, GameLogActivityKind.RewardsEarned, maximum: int.MaxValue);
 
         if (text.StartsWith("Joined hangar queue.".AsSpan(), StringComparison.OrdinalIgnoreCase))
-            return WithValue(HangarQueuePattern(), text, observedAt, GameLogActivityKind.HangarQueued, maximum: int.MaxValue);
+            return WithValue(HangarQueuePattern(), text, observedAt, GameLogActivityKind.HangarQueue, maximum: int.MaxValue);
 
         if (text.StartsWith("Fined ".AsSpan(), StringComparison.OrdinalIgnoreCase))
             return WithValue(FinePattern(), text, observedAt, GameLogActivityKind.FineIssued, maximum: long.MaxValue);
@@ -341,10 +341,10 @@ internal static partial class GameLogHudObservations
 
         var severity = injury.Groups["severity"].Value;
         // The pattern admits only four severities, so the fallback can only be Severe.
-        var activity = severity.Equals("Minor", StringComparison.OrdinalIgnoreCase) ? GameLogActivityKind.InjuryMinor
-            : severity.Equals("Moderate", StringComparison.OrdinalIgnoreCase) ? GameLogActivityKind.InjuryModerate
-            : severity.Equals("Major", StringComparison.OrdinalIgnoreCase) ? GameLogActivityKind.InjuryMajor
-            : GameLogActivityKind.InjurySevere;
+        var activity = severity.Equals("Minor", StringComparison.OrdinalIgnoreCase) ? GameLogActivityKind.MinorInjury
+            : severity.Equals("Moderate", StringComparison.OrdinalIgnoreCase) ? GameLogActivityKind.ModerateInjury
+            : severity.Equals("Major", StringComparison.OrdinalIgnoreCase) ? GameLogActivityKind.MajorInjury
+            : GameLogActivityKind.SevereInjury;
 
         return new(observedAt, activity, magnitude);
     }

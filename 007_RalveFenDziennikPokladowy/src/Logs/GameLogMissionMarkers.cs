@@ -53,8 +53,8 @@ internal static partial class GameLogMissionMarkers
                 // The pattern admits only Complete or Abandon, so anything other than Complete is
                 // Abandon.
                 GameMissionOutcome outcome = match.Groups["outcome"].Value == "Complete"
-                    ? GameMissionOutcome.Complete
-                    : GameMissionOutcome.Abandon;
+                    ? GameMissionOutcome.Completed
+                    : GameMissionOutcome.Abandoned;
                 return new MissionEndLogObserved(observedAt, outcome)
                 {
                     MissionId = mission,

@@ -1,4 +1,3 @@
-using RalveFen.Core.Events;
 
 namespace RalveFen.DziennikPokladowy.Logs;
 
