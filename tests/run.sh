@@ -14,5 +14,6 @@ exec dbus-run-session -- bash -c '
   xvfb=$!
   trap "kill $xvfb 2>/dev/null || true" EXIT
   export DISPLAY=:77
-  dotnet test RalveFen.DziennikPokladowy.sln "$@"
+  # One test project at a time: the telemetry stand-in binds the fixed port 2942.
+  dotnet test RalveFen.DziennikPokladowy.sln -m:1 "$@"
 ' bash "$@"
