@@ -220,7 +220,7 @@ public sealed partial class GameLogJournal : IDisposable, IGameSessionJournal
                 var observedAt = DateTimeOffset.UtcNow;
                 // The gap is never dated before the session start.
                 var gap = GameSessionLifetime.RecordingGap(
-                    active.Context, GameRecordingGapReason.LogRotated,
+                    active.Context, GameRecordingGapReason.GameLogContinuityLost,
                     observedAt >= active.Since ? observedAt : active.Since);
                 frames = [gap];
             }
@@ -240,7 +240,7 @@ public sealed partial class GameLogJournal : IDisposable, IGameSessionJournal
             // Both the start anchor and the last committed cursor must still match before anything
             // else is stored.
             VerifySource(log, cursor, anchorLength, anchor);
-            var batchEnd = lines[^1].Offset;
+            var batchEnd = lines[^1].End;
             var next = new Cursor(batchEnd, Fingerprint(log, batchEnd));
             // Lines without text still move the cursor but yield no event.
             var events = lines.Where(static line => line.Text != null)
@@ -309,7 +309,7 @@ public sealed partial class GameLogJournal : IDisposable, IGameSessionJournal
         foreach (var receipt in receipts)
         {
             var id = receipt.EventId ?? throw new ArgumentException("Potwierdzenie wymaga identyfikatora zdarzenia.", nameof(receipts));
-            if (receipt.Status is GameEventReceiptStatus.Unauthorized or GameEventReceiptStatus.Rejected)
+            if (receipt.Status is GameEventReceiptStatus.NotPermitted or GameEventReceiptStatus.Invalid)
             {
                 // A rejected event stays in PendingEvents and is only marked, and a later
                 // rejection overwrites its status. With foreign keys on, marking an id that is no
@@ -321,8 +321,8 @@ public sealed partial class GameLogJournal : IDisposable, IGameSessionJournal
                 mark.ExecuteNonQuery();
                 continue;
             }
-            if (receipt.Status is not (GameEventReceiptStatus.Accepted or GameEventReceiptStatus.Duplicate
-                or GameEventReceiptStatus.Ignored))
+            if (receipt.Status is not (GameEventReceiptStatus.Stored or GameEventReceiptStatus.Duplicate
+                or GameEventReceiptStatus.NeedsReview))
                 throw new ArgumentException("Nieznany status potwierdzenia.", nameof(receipts));
             // Deleting the pending row also removes its rejection through the cascade. An id that
             // is not pending affects no row and is not counted.

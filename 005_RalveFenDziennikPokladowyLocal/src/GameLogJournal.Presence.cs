@@ -24,7 +24,7 @@ public sealed partial class GameLogJournal
         // The started event must belong to this session, come from the recorder and carry the
         // session start as its time.
         if (!MatchesSession(session, started)
-            || started.Source != GameEventSource.Recorder
+            || started.Source != GameEventSource.LocalProcess
             || started.ObservedAt != session.StartedAt
             || started.Payload is not GameSessionObserved
             {
@@ -58,7 +58,7 @@ public sealed partial class GameLogJournal
             && old <= confirmedAt
                 ? old : (DateTimeOffset?)null;
         var gap = GameSessionLifetime.RecordingGap(
-            session.Context, GameRecordingGapReason.ResumedAfterGap, observedAt, crashHint);
+            session.Context, GameRecordingGapReason.RecorderRestarted, observedAt, crashHint);
         using var transaction = db.BeginTransaction();
         SaveEvents(transaction, [gap]);
         // The checkpoint never moves backward. A confirmation before the start keeps the stored
@@ -124,7 +124,7 @@ public sealed partial class GameLogJournal
         using var _ = operations.EnterScope();
         if (ReadOpenSession() != session
             || !MatchesSession(session, ended)
-            || ended.Source != GameEventSource.Recorder
+            || ended.Source != GameEventSource.LocalProcess
             || ended.ObservedAt < session.StartedAt
             || ended.Payload is not GameSessionObserved
             {
@@ -153,7 +153,7 @@ public sealed partial class GameLogJournal
         using var _ = operations.EnterScope();
         var validSource = sample is
         {
-            Source: GameEventSource.Telemetry,
+            Source: GameEventSource.LocalTelemetry,
             Place: null,
         } && sample.Payload is GamePilotObserved or GameWalletDeltaObserved
             or GameInputAvailabilityObserved or GameCharacterActivityObserved

@@ -111,8 +111,8 @@ ORDER BY recent.ObservedAt DESC, recent.EventId DESC;";
             var rejection = rows.IsDBNull(2) ? (GameEventReceiptStatus?)null : (GameEventReceiptStatus)rows.GetInt32(2);
             var message = rejection switch
             {
-                GameEventReceiptStatus.Unauthorized => "Wstrzymane · Brak zezwolenia",
-                GameEventReceiptStatus.Rejected => "Wstrzymane · RalveFen odrzucił zdarzenie",
+                GameEventReceiptStatus.NotPermitted => "Wstrzymane · Brak zezwolenia",
+                GameEventReceiptStatus.Invalid => "Wstrzymane · RalveFen odrzucił zdarzenie",
                 _ => rejection is null ? "Oczekuje na wysłanie" : "Wstrzymane",
             };
             entries.Add(new(ReadStatusTime(rows, 0), rejection is null ? "information" : "warning",
@@ -176,7 +176,7 @@ ORDER BY recent.ObservedAt DESC, recent.EventId DESC;";
         using var command = connection.CreateCommand();
         command.CommandText = statusQuery;
         command.Parameters.AddWithValue("$log", (int)GameEventSource.GameLog);
-        command.Parameters.AddWithValue("$telemetry", (int)GameEventSource.Telemetry);
+        command.Parameters.AddWithValue("$telemetry", (int)GameEventSource.LocalTelemetry);
         using var row = command.ExecuteReader();
         if (!row.Read()) throw new IOException("Nie udało się odczytać stanu dziennika.");
         openSession = row.IsDBNull(12) ? null : row.GetString(12);
@@ -194,13 +194,13 @@ ORDER BY recent.ObservedAt DESC, recent.EventId DESC;";
             OpenSessionBuild = row.IsDBNull(9) ? null : new(
                 row.GetString(9), row.IsDBNull(10) ? null : row.GetString(10),
                 row.IsDBNull(11) ? null : row.GetInt32(11)),
+            CurrentSessionTelemetry = openSession is null ? null : new(
+                row.IsDBNull(13) ? null : row.GetBoolean(13),
+                ReadStatusTime(row, 14), ReadStatusTime(row, 15)),
+            LastEntryAt = lastSave,
+            LastDeliveryAttemptAt = lastAttempt,
+            LastDeliveryAcknowledgedAt = lastAcknowledgement,
         };
-        result.CurrentSessionTelemetry = openSession is null ? null : new(
-            row.IsDBNull(13) ? null : row.GetBoolean(13),
-            ReadStatusTime(row, 14), ReadStatusTime(row, 15));
-        result.LastEntryAt = lastSave;
-        result.LastDeliveryAttemptAt = lastAttempt;
-        result.LastDeliveryAcknowledgedAt = lastAcknowledgement;
         return result;
     }
 

@@ -7,8 +7,29 @@ namespace RalveFen.DziennikPokladowy.Local;
 
 public sealed partial class GameLogJournal
 {
-    private static readonly TimeSpan AutomaticTerminalVisitLifetime;
-    private static readonly string TerminalBoundaryActivities;
+    /// <summary>
+    /// An automatic visit lasts at most as long as the site accepts frames for one visit.
+    /// </summary>
+    private static readonly TimeSpan AutomaticTerminalVisitLifetime =
+        TimeSpan.FromSeconds(GameTerminalEvidenceProtocol.MaximumVisitAgeSeconds);
+    /// <summary>
+    /// JSON array of the log activities (as stored numbers) that show the player has moved away
+    /// from the terminal or lost the game: zone changes, quantum travel, incapacitation, respawn,
+    /// reconnecting, quitting and crashing.
+    /// </summary>
+    private static readonly string TerminalBoundaryActivities = System.Text.Json.JsonSerializer.Serialize(
+        new[]
+        {
+            GameLogActivityKind.JurisdictionNotice, GameLogActivityKind.EnteredArmisticeZone,
+            GameLogActivityKind.LeftArmisticeZone, GameLogActivityKind.EnteredMonitoredSpace,
+            GameLogActivityKind.LeftMonitoredSpace, GameLogActivityKind.EnteredPrivateProperty,
+            GameLogActivityKind.LeftPrivateProperty, GameLogActivityKind.EnteredRestrictedArea,
+            GameLogActivityKind.LeftRestrictedArea, GameLogActivityKind.PartyQuantumCalibrationStarted,
+            GameLogActivityKind.QuantumTargetSelected, GameLogActivityKind.IncapacitationNotice,
+            GameLogActivityKind.PlayerSpawned, GameLogActivityKind.PersistentUniverseConnectionRequested,
+            GameLogActivityKind.ClientQuitRequested, GameLogActivityKind.ClientCrashHandlerStarted,
+            GameLogActivityKind.AfkKickNotice,
+        }.Select(static activity => (int)activity));
 
     public static GameLiveTerminalEvidence? ReadLiveTerminalEvidence(
         string logPath, string databasePath)
@@ -121,13 +142,13 @@ public sealed partial class GameLogJournal
             ("$earliest", earliest.ToString("O", CultureInfo.InvariantCulture)),
             ("$now", now.ToString("O", CultureInfo.InvariantCulture)),
             ("$session", state.Context.SessionId),
-            ("$telemetry", (int)GameEventSource.Telemetry),
+            ("$telemetry", (int)GameEventSource.LocalTelemetry),
             ("$gameLog", (int)GameEventSource.GameLog),
-            ("$pilot", (int)GamePilotRole.Pilot),
-            ("$crew", (int)GamePilotRole.Crew),
+            ("$pilot", (int)GameCrewRole.Pilot),
+            ("$crew", (int)GameCrewRole.Crew),
             ("$boundaries", TerminalBoundaryActivities),
-            ("$inventory", (int)GameCargoOperationKind.Inventory),
-            ("$arrival", (int)GameJourneyChange.Arrived));
+            ("$inventory", (int)GameCargoOperation.InventoryRequested),
+            ("$arrival", (int)GameJourneyChange.QuantumArrived));
         using var reader = command.ExecuteReader();
         if (!reader.Read()
             || Decode(reader.GetString(0)) is not { } boundary

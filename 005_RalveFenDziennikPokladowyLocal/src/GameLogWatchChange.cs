@@ -10,4 +10,5 @@ public enum GameLogWatchChange
     Read,
     Ended,
     Active,
+    ApiSwitched,
 }

@@ -113,7 +113,7 @@ public static partial class GameLogWatcher
                             ct);
                         // Checked again after the write, because the game may have exited while
                         // the write was retried. In that case the session is closed as
-                        // RecorderStopped.
+                        // EndedWhileRecorderStopped.
                         if (IsActive(existing))
                         {
                             var resume = new GameLogWatchNotice(
@@ -127,7 +127,7 @@ public static partial class GameLogWatcher
                         }
                         else
                         {
-                            await EndLifecycle(existing, GameSessionEndReason.RecorderStopped);
+                            await EndLifecycle(existing, GameSessionEndReason.EndedWhileRecorderStopped);
                         }
                     }
                     else if (ConfirmCrashedProcess(existing))
@@ -211,7 +211,7 @@ public static partial class GameLogWatcher
                 }
                 else
                 {
-                    await EndLifecycle(session, GameSessionEndReason.RecorderStopped);
+                    await EndLifecycle(session, GameSessionEndReason.EndedWhileRecorderStopped);
                 }
             }
         }

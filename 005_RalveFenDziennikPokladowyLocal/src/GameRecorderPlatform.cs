@@ -82,7 +82,7 @@ public static class GameRecorderPlatform {
         var stamp = new GameProcessStamp(identity.ProcessId, identity.StartTicks);
         return identity.ProcessId > 0 &&
                identity.StartTicks > 0 &&
-               new GameSessionLifetime().Identity(stamp) == identity &&
+               new GameSessionLifetime("/proc").Identity(stamp) == identity &&
                GameProcessLookup.Open().Matches(stamp, gameDirectory);
     }
 

@@ -25,6 +25,22 @@ public sealed class GameRememberedDevice : IDisposable
     private readonly string statePath;
     private readonly string originKey;
 
+    /// <summary>
+    /// Uses this system's credential store: Secret Service on Linux (locks under XDG_RUNTIME_DIR),
+    /// DPAPI files on Windows (locks in the state directory).
+    /// </summary>
+    public GameRememberedDevice(Uri address)
+        : this(
+            address,
+            new GameDevicePilotClient(address),
+            OperatingSystem.IsWindows()
+                ? new WindowsDeviceCredentialVault(Path.Combine(GameRecorderPlatform.StateDirectory(), "credentials"))
+                : OperatingSystem.IsLinux() ? new LinuxDeviceCredentialVault() : throw new PlatformNotSupportedException(),
+            OperatingSystem.IsWindows() ? GameRecorderPlatform.StateDirectory() : Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR"),
+            GameRecorderPlatform.StateDirectory())
+    {
+    }
+
     internal GameRememberedDevice(
         Uri address,
         GameDevicePilotClient pilot,
@@ -77,7 +93,7 @@ public sealed class GameRememberedDevice : IDisposable
             }
 
             var status = link is null ? null : await pilot.ReadStatusAsync(link.InstallationId, link.DeviceSecret, ct).ConfigureAwait(false);
-            if (link is null || status?.Status == GameDevicePairingStatus.Revoked)
+            if (link is null || status?.Status == GameDevicePairingStatus.Unavailable)
             {
                 // The marker exists but the vault returned nothing, so stored credentials exist
                 // and cannot be read. Pairing again here would silently replace the existing link.
@@ -118,7 +134,7 @@ public sealed class GameRememberedDevice : IDisposable
                     // Polls with ct, not linkedAttempt, so the browser's deadline never cancels
                     // polling. Expiry is handled by the check below.
                     var current = await pilot.ReadStatusAsync(link.InstallationId, link.DeviceSecret, ct).ConfigureAwait(false);
-                    if (current.Status == GameDevicePairingStatus.Active)
+                    if (current.Status == GameDevicePairingStatus.Linked)
                     {
                         await FinalizeLinkAsync(link, ct).ConfigureAwait(false);
                         return new GameRememberedLink(link.InstallationId, current.Status, current.Scopes);
@@ -126,10 +142,10 @@ public sealed class GameRememberedDevice : IDisposable
 
                     var remaining = link.ExpiresAt - DateTimeOffset.UtcNow;
                     // Any status other than Pending, an expired code, or a missing code ends with
-                    // Revoked. The stored link is left as it is.
+                    // Unavailable. The stored link is left as it is.
                     if (current.Status != GameDevicePairingStatus.Pending || remaining <= TimeSpan.Zero || link.VerificationCode is null)
                     {
-                        return new GameRememberedLink(link.InstallationId, GameDevicePairingStatus.Revoked, default);
+                        return new GameRememberedLink(link.InstallationId, GameDevicePairingStatus.Unavailable, default);
                     }
 
                     if (!opened)
@@ -203,7 +219,7 @@ public sealed class GameRememberedDevice : IDisposable
             return GamePanelConsents.None;
         }
         var status = await pilot.ReadStatusAsync(link.InstallationId, link.DeviceSecret, operation.Token).ConfigureAwait(false);
-        return status.Status == GameDevicePairingStatus.Active ? status.Consents : GamePanelConsents.None;
+        return status.Status == GameDevicePairingStatus.Linked ? status.Consents : GamePanelConsents.None;
     }
 
     public async Task<RecordingBinding?> OpenRecordingBindingAsync(CancellationToken ct)
@@ -257,7 +273,7 @@ public sealed class GameRememberedDevice : IDisposable
             return (await pilot.ReadStatusAsync(
                         link.InstallationId,
                         link.DeviceSecret,
-                        ct).ConfigureAwait(false)).Status == GameDevicePairingStatus.Active
+                        ct).ConfigureAwait(false)).Status == GameDevicePairingStatus.Linked
                 ? await FinalizeLinkAsync(link, ct).ConfigureAwait(false)
                 : null;
         }
@@ -323,11 +339,11 @@ public sealed class GameRememberedDevice : IDisposable
             }
 
             var current = await pilot.ReadStatusAsync(link.InstallationId, link.DeviceSecret, operation.Token).ConfigureAwait(false);
-            if (current.Status == GameDevicePairingStatus.Revoked)
+            if (current.Status == GameDevicePairingStatus.Unavailable)
             {
                 return await RevokeLocallyAsync().ConfigureAwait(false);
             }
-            if (current.Status != GameDevicePairingStatus.Active) return null;
+            if (current.Status != GameDevicePairingStatus.Linked) return null;
             await using var events = new GameDeviceLiveTransport(
                 new Uri(origin),
                 link.InstallationId,

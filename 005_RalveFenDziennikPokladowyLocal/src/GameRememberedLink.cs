@@ -13,4 +13,8 @@ public sealed record GameRememberedLink(
 /// </summary>
 public sealed record GamePanelConsents(
     GamePanelConsentStatus Status,
-    GameDeviceScopes Scopes = GameDeviceScopes.None);
+    GameDeviceScopes Scopes = GameDeviceScopes.None)
+{
+    /// <summary>No usable link here: nothing granted.</summary>
+    public static GamePanelConsents None { get; } = new(GamePanelConsentStatus.Unlinked);
+}

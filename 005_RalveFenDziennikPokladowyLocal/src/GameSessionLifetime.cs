@@ -132,7 +132,7 @@ internal sealed class GameSessionLifetime
             context.SessionId,
             time.ToUniversalTime(),
             context.Build,
-            GameEventSource.Process,
+            GameEventSource.LocalProcess,
             Payload: new GameSessionObserved(change, EndReason: reason));
     }
 
@@ -153,7 +153,7 @@ internal sealed class GameSessionLifetime
             context.SessionId,
             detected.ToUniversalTime(),
             context.Build,
-            GameEventSource.Process,
+            GameEventSource.LocalProcess,
             Payload: new GameRecordingGapObserved(
                 reason,
                 lastConfirmedAt?.ToUniversalTime()));

@@ -21,5 +21,6 @@ public enum RecorderDiagnosticCode
     StorageFull = 13,
     StorageRestored = 14,
     BackgroundStartFailed = 15,
-    QueueConfirmed = 16
+    QueueConfirmed = 16,
+    ApiSwitched = 17
 }

@@ -180,6 +180,8 @@ public sealed partial class RecorderDiagnostics(string database, TimeProvider? c
                 "Zapis czeka na zwolnienie miejsca."),
             RecorderDiagnosticCode.StorageRestored =>
                 ("information", "Wznowiono zapis po zwolnieniu miejsca", ""),
+            RecorderDiagnosticCode.ApiSwitched =>
+                ("information", "Zmieniono źródło danych gry", ""),
             RecorderDiagnosticCode.BackgroundStartFailed => (
                 "error", "Nie uruchomiono zapisu w tle",
                 "Sprawdź, czy działa usługa Dziennika pokładowego."),

@@ -32,8 +32,8 @@ public static class RecorderPanelData
         {
             days = saved_settings.Days,
             megabytes = saved_settings.Megabytes,
-            pendingDeleted = pending,
-            cleared = saved
+            removable = pending,
+            removed = saved
         }, JsonSerializerOptions.Web);
     }
     // diagnostics stay a typed local JSON payload; absent or older files and rows remain readable.
@@ -83,7 +83,22 @@ public static class RecorderPanelData
         return JsonSerializer.Serialize(new
         {
             entries,
-            earlierVersion
+            available = earlierVersion
+        }, JsonSerializerOptions.Web);
+    }
+    // one committed journal status with the side markers the panel lamp needs; the game counts as
+    // active only while the open session's process is still the same one.
+    public static string Status(string database, Func<string, string> readTerminalStatus)
+    {
+        var (journal, gameActive) = GameLogJournal.ReadPanelStatus(database);
+        return JsonSerializer.Serialize(new
+        {
+            journal,
+            syncPaused = new GameSynchronizationPause(database).IsPaused,
+            gameActive,
+            storageFull = JournalStorageHealth.IsFull(database),
+            terminalStatus = readTerminalStatus(database),
+            retrying = new RecorderDiagnostics(database).IsRetrying(journal.LastDeliveryAcknowledgedAt)
         }, JsonSerializerOptions.Web);
     }
     // fixed device and scope bits keep panel decoding independent from runtime enum order.
@@ -99,10 +114,10 @@ public static class RecorderPanelData
         return JsonSerializer.Serialize(new
         {
             status = consents.Status.ToString(),
-            queue = consents.Scopes.HasFlag(GameDeviceScopes.LogUpload),
-            account = consents.Scopes.HasFlag(GameDeviceScopes.ClaimRequest),
-            live = consents.Scopes.HasFlag(GameDeviceScopes.LiveSession),
-            live_slot = consents.Scopes.HasFlag(GameDeviceScopes.LiveSessionSlot)
+            privateHistory = consents.Scopes.HasFlag(GameDeviceScopes.PrivateHistory),
+            activeShip = consents.Scopes.HasFlag(GameDeviceScopes.ActiveShip),
+            marketReports = consents.Scopes.HasFlag(GameDeviceScopes.MarketReports),
+            terminalCapture = consents.Scopes.HasFlag(GameDeviceScopes.TerminalCapture)
         }, JsonSerializerOptions.Web);
     }
 
@@ -120,8 +135,8 @@ public static class RecorderPanelData
         // no entry.
         if (paused != wasPaused)
             new RecorderDiagnostics(path)
-                .Record(paused ? RecorderDiagnosticCode.SynchronizationPaused
-                               : RecorderDiagnosticCode.SynchronizationResumed);
+                .Record(paused ? RecorderDiagnosticCode.SyncPaused
+                               : RecorderDiagnosticCode.SyncResumed);
     }
 
     // local-only cancel leaves stored claim material untouched when the service is unreachable.

@@ -45,6 +45,21 @@ public static class WindowsPanelState
         return full;
     }
 
+    // read back the one-line verdict; none published yet, or one over the publish limit, reads as empty.
+    public static string ReadTerminalStatus(string database)
+    {
+        try
+        {
+            using var input = RecorderFiles.OpenPrivate(database + ".terminal-status",
+                FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var bytes = new byte[8 * 1024 + 1];
+            var length = input.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
+            return length > 8 * 1024 ? "" : System.Text.Encoding.UTF8.GetString(bytes, 0, length);
+        }
+        catch (Exception error) when (error is FileNotFoundException or DirectoryNotFoundException)
+        { return ""; }
+    }
+
     public static void PublishTerminalStatus(string database, string status)
     {
         // replace only the redacted one-line verdict and leave global settings untouched.
