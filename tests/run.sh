@@ -6,6 +6,8 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export XDG_RUNTIME_DIR="${XDG_RUNTIME_DIR:-$(mktemp -d)}"
 chmod 700 "$XDG_RUNTIME_DIR"
+# A private keyring folder, so a keyring left with another password cannot stay locked.
+export XDG_DATA_HOME="$(mktemp -d)"
 exec dbus-run-session -- bash -c '
   set -euo pipefail
   eval "$(printf ralvefen | gnome-keyring-daemon --unlock --components=secrets)"
