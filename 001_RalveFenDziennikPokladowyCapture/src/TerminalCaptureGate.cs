@@ -33,7 +33,7 @@ public sealed record TerminalCaptureGate(
             GameTerminalEvidenceProtocol.ClientVisitLifetime &&
         Evidence is
         {
-            Source: GameEventSource.Client,
+            Source: GameEventSource.GameLog,
             Place.Terminal:
             {
                 KeyNamespace: "game-shop", Key.Length:

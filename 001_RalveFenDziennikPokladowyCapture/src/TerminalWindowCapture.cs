@@ -85,7 +85,7 @@ public sealed partial class TerminalWindowCapture {
     var synchronization =
       new GameSynchronizationPause(journalPath);
     if (!synchronization.IsEnabled())
-      return GameTerminalCaptureResult.Disabled;
+      return GameTerminalCaptureResult.Paused;
     bool x11 = NativeX11;
     // Builds the first gate and later serves as the readCurrentGate re-check.
     async ValueTask<TerminalCaptureGate?> Read(
@@ -119,16 +119,16 @@ public sealed partial class TerminalWindowCapture {
         return null;
       return new TerminalCaptureGate(
         live.Event,
-        CompetitionActive: true,
-        CatalogAuthoritativeForCurrentProcess: true,
-        StandardHardwareTierPassed: true,
+        NewFromLiveLog: true,
+        RequestedByPlayer: true,
+        LocalCaptureAllowed: true,
         window);
     }
     if (!crop.IsValid)
-      return GameTerminalCaptureResult.Stale;
+      return GameTerminalCaptureResult.NotCaptured;
     TerminalCaptureGate? gate = await Read(ct);
     if (gate is null)
-      return GameTerminalCaptureResult.Stale;
+      return GameTerminalCaptureResult.NotCaptured;
     // The sync check is passed as a delegate so it is checked again before consent and during
     // publishing.
     return await CaptureAndSendAsync(
@@ -195,11 +195,11 @@ public sealed partial class TerminalWindowCapture {
       Func<bool>? syncEnabled = null) {
     ct.ThrowIfCancellationRequested();
     if (!crop.IsValid || !gate.IsFresh(DateTimeOffset.UtcNow))
-      return GameTerminalCaptureResult.Stale;
+      return GameTerminalCaptureResult.NotCaptured;
     // A null delegate, as in the public overloads, skips this check. Only an explicit false
-    // returns Disabled.
+    // returns Paused.
     if (syncEnabled?.Invoke() == false)
-      return GameTerminalCaptureResult.Disabled;
+      return GameTerminalCaptureResult.Paused;
     GameTerminalCaptureResult? consent =
       await device.CheckTerminalCaptureConsentAsync(
         gate.Evidence.InstallationId,
@@ -207,17 +207,17 @@ public sealed partial class TerminalWindowCapture {
     // A non-null consent result ends the capture as is. Null means go ahead.
     if (consent is not null)
       return consent.Value;
-    // Bounds the session re-check to 2 seconds. A timeout counts as Stale, but cancellation by the
-    // caller still propagates.
+    // Bounds the session re-check to 2 seconds. A timeout counts as NotCaptured, but cancellation by
+    // the caller still propagates.
     using (var preflight = CancellationTokenSource
       .CreateLinkedTokenSource(ct)) {
       preflight.CancelAfter(TimeSpan.FromSeconds(2));
       try {
         if (!await Continues(preflight.Token))
-          return GameTerminalCaptureResult.Stale;
+          return GameTerminalCaptureResult.NotCaptured;
       } catch (OperationCanceledException)
         when (!ct.IsCancellationRequested) {
-        return GameTerminalCaptureResult.Stale;
+        return GameTerminalCaptureResult.NotCaptured;
       }
     }
     CapturedTerminalCrop? capture = await CaptureAsync(
@@ -228,7 +228,7 @@ public sealed partial class TerminalWindowCapture {
       TimeProvider.System,
       ct);
     if (capture is null)
-      return GameTerminalCaptureResult.Stale;
+      return GameTerminalCaptureResult.NotCaptured;
     try {
       return await device.PublishTerminalCaptureAsync(
         gate.Evidence,

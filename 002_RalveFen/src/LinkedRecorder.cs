@@ -124,19 +124,19 @@ internal static partial class LinkedRecorder
                                 if (inputFailure)
                                 {
                                     inputFailure = false;
-                                    diagnostics.Record(RecorderDiagnosticCode.InputResumed);
+                                    diagnostics.Record(RecorderDiagnosticCode.RecordingRestored);
                                 }
                                 if (notice.Change is GameLogWatchChange.Ended or GameLogWatchChange.ApiSwitched)
                                 {
                                     diagnostics.Record(notice.Change is GameLogWatchChange.Ended
-                                        ? RecorderDiagnosticCode.SessionEnded
+                                        ? RecorderDiagnosticCode.GameEnded
                                         : RecorderDiagnosticCode.ApiSwitched);
                                 }
                             }
                             void observeStorage(bool full)
                             {
                                 health.Update(full);
-                                diagnostics.Record(full ? RecorderDiagnosticCode.StorageFull : RecorderDiagnosticCode.StorageAvailable);
+                                diagnostics.Record(full ? RecorderDiagnosticCode.StorageFull : RecorderDiagnosticCode.StorageRestored);
                             }
                             Task capture = terminal.RunAsync(recording.Token);
                             try
@@ -188,7 +188,7 @@ internal static partial class LinkedRecorder
                         {
                             Console.Error.WriteLine("Zapis lokalny jest chwilowo niedostępny. Dziennik ponowi próbę.");
                             (diagnostics ?? new RecorderDiagnostics(defaultJournal))
-                                .Record(RecorderDiagnosticCode.WriteFailure);
+                                .Record(RecorderDiagnosticCode.RecordingUnavailable);
                         }
                         inputFailure = true; // Diagnose one evidence burst, not every short retry.
                     }
@@ -220,7 +220,7 @@ internal static partial class LinkedRecorder
             try
             {
                 if (GameLogJournal.HasActiveWriter(other) &&
-                    GameLogJournal.ReadPanelStatus(other).Active)
+                    GameLogJournal.ReadPanelStatus(other).WriterReachable)
                 {
                     return true;
                 }
@@ -283,6 +283,34 @@ internal static partial class LinkedRecorder
         // Opening the binding is limited to two minutes on top of ct.
         attention.CancelAfter(TimeSpan.FromMinutes(2));
         return await TryOpenBindingAsync(device, Console.Error, attention.Token, Retry);
+    }
+
+    /// <summary>
+    /// Null when the device has no approved link, or when ct ends first. An unreadable
+    /// credential store or an unreachable site is reported once and tried again after retry.
+    /// </summary>
+    internal static async Task<GameRememberedDevice.RecordingBinding?> TryOpenBindingAsync(
+        GameRememberedDevice device, TextWriter errors, CancellationToken ct, TimeSpan retry)
+    {
+        bool reported = false;
+        try
+        {
+            while (true)
+            {
+                try { return await device.OpenRecordingBindingAsync(ct); }
+                catch (Exception exception) when (!ct.IsCancellationRequested &&
+                    exception is IOException or UnauthorizedAccessException or HttpRequestException or OperationCanceledException)
+                {
+                    if (!reported)
+                    {
+                        errors.WriteLine($"Nie udało się odczytać połączenia ze RalveFenem. Dziennik ponowi próbę. ({exception.Message})");
+                    }
+                    reported = true;
+                }
+                await Task.Delay(retry, ct);
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return null; }
     }
 
 }

@@ -86,7 +86,7 @@ internal sealed class JournalModel : IDisposable
     /// returns, because each one compares the epoch it captured at the start.
     /// </summary>
     private void SwitchDatabase(string? path) { epoch++; database = path; Current = null; StatusError = ""; noticeUntil = default; consentRequested = false; BindingChanged?.Invoke(); }
-    private async Task<string> DatabaseAsync() => database ?? (await host.ReadBindingAsync()).Path;
+    private async Task<string> DatabaseAsync() => database ?? (await host.ReadBindingAsync()).Journal;
     /// <summary>
     /// A JSON literal null becomes a JsonException, so callers catch it as recoverable.
     /// </summary>
@@ -170,7 +170,7 @@ internal sealed class JournalModel : IDisposable
             // shared journal stays in use.
             var target = succeeded ? LinkedRecorder.DeviceJournal(shared, link.InstallationId) : shared;
             SwitchDatabase(target);
-            new RecorderDiagnostics(target).Record(succeeded ? RecorderDiagnosticCode.PairingSucceeded : RecorderDiagnosticCode.PairingFailed);
+            new RecorderDiagnostics(target).Record(succeeded ? RecorderDiagnosticCode.Linked : RecorderDiagnosticCode.PairingFailed);
             LinkMessage = succeeded ? "" : "Nie udało się dokończyć połączenia ze RalveFenem.";
             if (succeeded) { Consent = new("Linked", link.Scopes.HasFlag(GameDeviceScopes.PrivateHistory), link.Scopes.HasFlag(GameDeviceScopes.ActiveShip), link.Scopes.HasFlag(GameDeviceScopes.MarketReports), link.Scopes.HasFlag(GameDeviceScopes.TerminalCapture)); ConsentError = ""; host.Updates.CheckAsync(); }
         }

@@ -66,13 +66,13 @@ internal sealed class JournalWindow:Window{
         model.Paired+=Minimize;model.Changed+=RefreshView;
         // Every close request is cancelled and turned into a hide or a quit. QuitAsync sets
         // closing before its own Close(), so only that final close gets through.
-        AppWindow.Closing+=(_,e)=>{
+        AppWindow.Closing+=(sender,e)=>{
             if(closing)return;
             e.Cancel=true;
             if(tray?.Available==true)Hide();
             else _=QuitAsync(false);
         };
-        AppWindow.Changed+=(_,e)=>{
+        AppWindow.Changed+=(sender,e)=>{
             // started stays false until Start has placed the window, so its first MoveAndResize is
             // not read as the user showing the panel.
             if(!started||closing||!(e.DidVisibilityChange||e.DidPresenterChange||e.DidSizeChange))return;

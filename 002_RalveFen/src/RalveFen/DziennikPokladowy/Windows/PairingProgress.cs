@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Client = RalveFen.DziennikPokladowy.Local.GameDevicePilotClient;
 
 internal sealed record PairingProgress(bool? BrowserOpened = null, string? Code = null, bool? LoginRequired = null, string? ManualCode = null);
 

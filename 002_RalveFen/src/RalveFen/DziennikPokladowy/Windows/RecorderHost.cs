@@ -52,7 +52,7 @@ internal sealed class RecorderHost
                 stop.Token,
                 identifier => new RecorderDiagnostics(
                     LinkedRecorder.DeviceJournal(defaultJournal, identifier)).Record(
-                    RecorderDiagnosticCode.PairingRevoked))),
+                    RecorderDiagnosticCode.Unlinked))),
             Task.Run(PeriodicUpdatesAsync)
         ];
         // Completes only when all three loops have ended. StopAsync awaits this.
@@ -63,8 +63,8 @@ internal sealed class RecorderHost
     {
         while (!stop.IsCancellationRequested)
         {
-            // Set inside allowNewPairing during RunAsync. A non-null value means a new pairing was
-            // allowed while an update was ready, so the update is applied while this reservation
+            // Set inside switchRelease during RunAsync. A non-null value means the recorder was
+            // released while an update was ready, so the update is applied while this reservation
             // is still held.
             FileStream? panelReservation = null;
             try
@@ -91,13 +91,13 @@ internal sealed class RecorderHost
                             });
                         return new RecorderVisit(observer.Observe, observer.RunAsync);
                     },
-                    requestedDevice: null,
-                    allowNewPairing: () =>
+                    interruptForUpdate: null,
+                    switchRelease: () =>
                         ReadyForUpdate() &&
                         (panelReservation = WindowsPanelState.TryReserveOperation()) is not null,
                     stop.Token,
-                    trustedDeviceDisplay: null,
-                    ready: ReadyForUpdate);
+                    createDevice: null,
+                    leaveIdleForUpdate: ReadyForUpdate);
                 if (panelReservation is not null && !stop.IsCancellationRequested)
                     await Updates.ApplyAsync(Hidden);
             }

@@ -3,7 +3,7 @@
 
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System.Runtime.InteropServices;
+    using global::System.Runtime.InteropServices;
 
     internal static class NativeMethods
     {
