@@ -16,6 +16,8 @@ exec dbus-run-session -- bash -c '
   xvfb=$!
   trap "kill $xvfb 2>/dev/null || true" EXIT
   export DISPLAY=:77
-  # One test project at a time: the telemetry stand-in binds the fixed port 2942.
-  dotnet test RalveFen.DziennikPokladowy.sln -m:1 "$@"
+  # The whole solution (the Windows app and the example included), then the tests one project
+  # at a time: the telemetry stand-in binds the fixed port 2942.
+  dotnet build RalveFen.DziennikPokladowy.sln
+  dotnet test RalveFen.DziennikPokladowy.sln --no-build -m:1 "$@"
 ' bash "$@"
