@@ -151,8 +151,21 @@ public sealed class TelemetryLiveSource
         }
     }
 
-    private static async ValueTask<TelemetryFrame?> NextAsync(IAsyncEnumerator<TelemetryFrame> frames, CancellationToken ct) =>
-        await frames.MoveNextAsync() ? frames.Current : null;
+    /// <summary>
+    /// A failed or idle connection ends this attempt like a closed stream, so the caller reports the
+    /// gap and reconnects; only the caller's own token ends the reading.
+    /// </summary>
+    private static async ValueTask<TelemetryFrame?> NextAsync(IAsyncEnumerator<TelemetryFrame> frames, CancellationToken ct)
+    {
+        try
+        {
+            return await frames.MoveNextAsync() ? frames.Current : null;
+        }
+        catch (Exception) when (!ct.IsCancellationRequested)
+        {
+            return null;
+        }
+    }
 
     private static async IAsyncEnumerable<TelemetryFrame> ReadFramesAsync(TextReader input,
                                                                           [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)

@@ -133,6 +133,7 @@ internal sealed class GameSessionLifetime
             time.ToUniversalTime(),
             context.Build,
             GameEventSource.LocalProcess,
+            Place: null,
             Payload: new GameSessionObserved(change, EndReason: reason));
     }
 
@@ -154,6 +155,7 @@ internal sealed class GameSessionLifetime
             detected.ToUniversalTime(),
             context.Build,
             GameEventSource.LocalProcess,
+            Place: null,
             Payload: new GameRecordingGapObserved(
                 reason,
                 lastConfirmedAt?.ToUniversalTime()));

@@ -3,7 +3,7 @@
 // pairing pages. /polacz-dziennik approves a pending pairing by its code in place of the person who
 // would approve it in a browser. State is kept in memory; everything received is printed.
 //
-// Start: dotnet run --project stubs/site -- --port 5080 [--pairing-seconds 600]   (or --urls http://127.0.0.1:5080)
+// Start: dotnet run --project stubs/site -- --port 5080 [--pairing-seconds 600] [--capture-bits 8]   (or --urls http://127.0.0.1:5080)
 // Then:  RALVEFEN_RECORDER_SITE=http://127.0.0.1:5080/
 // Approve: GET /polacz-dziennik?code=<code>[&scopes=15][&port=<callback port>&state=<state>]
 // Revoke / ask for an update check: POST /stub/devices/<installation>/revoke, POST /stub/devices/<installation>/update-check
@@ -60,6 +60,7 @@ namespace RalveFen.SiteStandIn
                 builder.WebHost.UseUrls("http://127.0.0.1:" + (builder.Configuration["port"] ?? "5080"));
             var lifetime = TimeSpan.FromSeconds(int.Parse(builder.Configuration["pairing-seconds"] ?? "600", CultureInfo.InvariantCulture));
             var site = new Site();
+            var policy = new GameTerminalCapturePolicy { QualityBits = int.Parse(builder.Configuration["capture-bits"] ?? "8", CultureInfo.InvariantCulture) };
             builder.Services.AddSingleton(site);
             builder.Services.AddSignalR(hub => hub.MaximumReceiveMessageSize = 2 * 1024 * 1024);
             var app = builder.Build();
@@ -111,7 +112,7 @@ namespace RalveFen.SiteStandIn
                 return code == 200 ? Results.Json(new { events = receipts }) : Results.StatusCode(code);
             });
             app.MapGet(Devices + "terminal-captures/policy", (HttpRequest request) =>
-                site.Capturing(request, out _) ?? Results.Json(new GameTerminalCapturePolicy()));
+                site.Capturing(request, out _) ?? Results.Json(policy));
             app.MapPost(Devices + "terminal-captures/start", (HttpRequest request) =>
                 site.Capturing(request, out var device) ?? site.Anchor(request, device!, out _) ?? site.Note($"wizyta {request.Headers[GameTerminalEvidenceProtocol.ContextHeader]}: początek"));
             app.MapPost(Devices + "terminal-captures/complete", (HttpRequest request) =>
@@ -134,7 +135,7 @@ namespace RalveFen.SiteStandIn
                     return site.Refuse(400, "to nie jest dozwolony obraz PNG");
                 if (capture is { } id && !captures.TryAdd(id, 0)) return site.Refuse(409, $"zrzut {id} już przyjęty");
                 var pausable = request.Headers[GameTerminalEvidenceProtocol.PausableVisitHeader] == "1";
-                return site.Note($"zrzut {anchor.EventId}: {width}x{height}, {body.Length} B, {at:O}{(pausable ? ", wizyta z pauzą" : "")}", 202);
+                return site.Note($"zrzut {anchor.EventId}: {width}x{height}, {PaletteColours(body.ToArray())} kolorów, {body.Length} B, {at:O}{(pausable ? ", wizyta z pauzą" : "")}", 202);
             });
 
             app.MapGet("/polacz-dziennik", (HttpContext http, string? code, int? port, string? state, int? scopes) =>
@@ -255,6 +256,14 @@ namespace RalveFen.SiteStandIn
         {
             Print($"odmowa {code}: {why}");
             return Results.StatusCode(code);
+        }
+
+        /// <summary>The number of palette entries (PLTE), or 0 for a PNG without a palette.</summary>
+        private static int PaletteColours(byte[] png)
+        {
+            for (var at = 8; at + 8 <= png.Length; at += 12 + (int)BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(at)))
+                if (png.AsSpan(at + 4, 4).SequenceEqual("PLTE"u8)) return (int)BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(at)) / 3;
+            return 0;
         }
 
         /// <summary>Width and height from a PNG's first chunk, which must be IHDR.</summary>

@@ -32,7 +32,7 @@ public sealed class LinuxCaptureTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        app = await Site.StartAsync(["--urls", "http://127.0.0.1:0"]);
+        app = await Site.StartAsync(["--urls", "http://127.0.0.1:0", "--capture-bits", "4"]);
         site = app.Services.GetRequiredService<Site>();
         http = new() { BaseAddress = new(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single() + "/") };
         // Xvfb picks a free display and writes its number.
@@ -148,7 +148,8 @@ public sealed class LinuxCaptureTests : IAsyncLifetime
 
         var anchor = site.Events.Values.Single(item => item.Payload is GameMarketLayoutObserved);
         Assert.Contains(site.Received, line => line == $"wizyta {anchor.EventId}: początek");
-        Assert.All(Frames, line => Assert.StartsWith($"zrzut {anchor.EventId}: 640x360, ", line));
+        // Window size, and at most 2^4 colours as the site's policy asks.
+        Assert.All(Frames, line => Assert.Matches($"^zrzut {anchor.EventId}: 640x360, ([1-9]|1[0-6]) kolorów, ", line));
         // The game's end ends the visit: the capture completes and the status counts the frames sent.
         game!.StandardInput.Close();
         await UntilAsync(() => site.Received.Contains($"wizyta {anchor.EventId}: koniec"), "końca wizyty");

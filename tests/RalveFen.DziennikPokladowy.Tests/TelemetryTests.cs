@@ -69,6 +69,17 @@ public class TelemetryTests
     }
 
     [Fact]
+    public async Task Live_source_reports_an_unreachable_endpoint_as_input_unavailable()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        await using var envelopes = new TelemetryLiveSource().ReadAsync(Batch.Context, timeout.Token).GetAsyncEnumerator(timeout.Token);
+
+        Assert.True(await envelopes.MoveNextAsync());
+        Assert.Equal(new GameInputAvailabilityObserved(false), envelopes.Current.Payload);
+    }
+
+    [Fact]
     public void Replay_refuses_an_oversized_or_malformed_sample_and_an_unknown_build()
     {
         Assert.Throws<JsonException>(() => TelemetryPresenceReplay.Read(new StringReader(new string(' ', 65_537)), Batch.Context).ToList());

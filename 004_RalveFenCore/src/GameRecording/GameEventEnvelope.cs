@@ -9,8 +9,8 @@ public sealed record GameEventEnvelope(
     DateTimeOffset ObservedAt,
     GameBuild Build,
     GameEventSource Source,
-    GamePlaceContext? Place = null,
-    GameEventPayload Payload = null!)
+    GamePlaceContext? Place,
+    GameEventPayload Payload)
 {
     public const int CurrentSchemaVersion = 1;
 
