@@ -104,7 +104,9 @@ public static class GameSessionPipeline
 
         void StopTelemetry()
         {
-            reading?.Cancel();
+            // A reading that has already ended has disposed its source.
+            try { reading?.Cancel(); }
+            catch (ObjectDisposedException) { }
             reading = null;
         }
 

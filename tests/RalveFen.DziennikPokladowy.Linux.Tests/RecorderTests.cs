@@ -80,6 +80,9 @@ public sealed class RecorderTests
         await using var rig = await Rig.StartAsync();
         using var recorder = await rig.PairedAsync();
         await Rig.UntilAsync(() => rig.Site.StatusConnections.GetValueOrDefault(rig.Device) > 0, "kanału stanu");
+        // Revoked mid-session, so the session's telemetry reading is stopped too.
+        using var game = new Game(rig.Home);
+        await Rig.UntilAsync(() => rig.Events.Any(item => Session(item, GameSessionChange.Started)), "początku sesji");
 
         (await rig.Http.PostAsync($"stub/devices/{rig.Device}/revoke", null)).EnsureSuccessStatusCode();
         await recorder.LineAsync("^Urządzenie odłączono na stronie RalveFena");
