@@ -106,14 +106,13 @@ internal static class TelemetryWire
 
     private static GameCharacterActivity?[]? ReadActivities(ReadOnlySpan<byte> payload)
     {
-        // Dojrzała drabina oficerska ma sześć stopni. Nieznany identyfikator osiągnięcia
-        // nie może ugasić pozostałych: powtarzane pole dostarcza nam znane szczeble nawet obok
-        // przyszłej pozycji, którą serwer doda, zanim lokalny odbiornik zyska tłumaczenie.
+        // Six activity types are known. An unknown type does not drop the others: each repeated
+        // entry is read on its own and an unknown one stays a null entry.
         List<GameCharacterActivity?>? activities = null;
         var reader = new Reader(payload);
         while (reader.Next(out var field))
         {
-            // At most 64 ranks are kept; later entries are read but dropped.
+            // At most 64 activities are kept; later entries are read but dropped.
             if (field is not { Number: 1, Wire: Bytes } || activities is { Count: >= 64 }) continue;
             activities ??= [];
             activities.Add(ReadScalar(field.Data, 1) switch
@@ -124,7 +123,7 @@ internal static class TelemetryWire
                 _ => null,
             });
         }
-        // Returns null, never an empty array, when no rank field appears.
+        // Returns null, never an empty array, when no activity field appears.
         return activities?.ToArray();
     }
 

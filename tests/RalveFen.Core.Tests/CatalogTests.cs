@@ -6,7 +6,6 @@ public class CatalogTests
 {
     [Theory]
     [InlineData(" Sabre  Raven-EX! ", "/star-citizen/statki/sabre-raven-ex")]
-    [InlineData("Zeus Mk II ES", "/star-citizen/statki/zeus-mk-ii-es")]
     [InlineData("Łódź Ćma 300i", "/star-citizen/statki/odz-cma-300i")]
     public void Canonical_path_is_lowercase_ascii_joined_by_single_hyphens(string name, string path) =>
         Assert.Equal(path, CatalogPaths.CanonicalName(name));

@@ -30,6 +30,5 @@ public sealed partial record HomeDashboardLayout
 
     /// <summary>Every id must be a known widget, and none may repeat.</summary>
     private static bool ValidIds(string[] ids) =>
-        ids.Length <= WidgetIds.Length && ids.All(id => WidgetIds.Contains(id)) &&
-        ids.Distinct().Count() == ids.Length;
+        ids.All(id => WidgetIds.Contains(id)) && ids.Distinct().Count() == ids.Length;
 }
