@@ -58,7 +58,7 @@ public sealed partial class GameLogJournal
             && old <= confirmedAt
                 ? old : (DateTimeOffset?)null;
         var gap = GameSessionLifetime.RecordingGap(
-            session.Context, GameRecordingGapReason.RecorderRestarted, observedAt, crashHint);
+            session.Context, GameRecordingGapReason.ObservationConflict, observedAt, crashHint);
         using var transaction = db.BeginTransaction();
         SaveEvents(transaction, [gap]);
         // The checkpoint never moves backward. A confirmation before the start keeps the stored

@@ -203,7 +203,8 @@ namespace RalveFen.SiteStandIn
 
         /// <summary>
         /// Receipts worked out from what came in: Stored for a new event, Duplicate for an id seen
-        /// before, NotPermitted for another installation's event, Invalid for what cannot be read.
+        /// before, NotPermitted for another installation's event, NeedsReview for a readable envelope
+        /// whose payload the reader does not model (it rejects no future variant), Invalid for the rest.
         /// </summary>
         public (int Code, GameEventReceipt[] Receipts) Ingest(Device device, byte[] body, string via)
         {
@@ -218,6 +219,7 @@ namespace RalveFen.SiteStandIn
             {
                 var receipts = read.Select(item => new GameEventReceipt(item.EventId ?? "", item switch
                 {
+                    { Status: GameEventReadStatus.UnrecognizedPayload } => GameEventReceiptStatus.NeedsReview,
                     { Status: not GameEventReadStatus.Parsed } => GameEventReceiptStatus.Invalid,
                     { Event.InstallationId: var owner } when owner != device.Id => GameEventReceiptStatus.NotPermitted,
                     _ => Events.TryAdd(item.EventId!, item.Event!) ? GameEventReceiptStatus.Stored : GameEventReceiptStatus.Duplicate

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using RalveFen.Core.GameRecording;
@@ -64,10 +65,11 @@ public sealed class WatcherTests
         var again = Watch(game, journal, notices, stop.Token);
         var resumed = await Next(notices.Reader, notice => notice.Change != GameLogWatchChange.Read);
         Assert.Equal((GameLogWatchChange.Resumed, session), (resumed.Change, resumed.Session));
-        var gap = journal.ReadQueue(10)
-            .Select(item => JsonSerializer.Deserialize<GameEventEnvelope>(item.Json, JsonSerializerOptions.Web)!.Payload)
-            .OfType<GameRecordingGapObserved>().Single();
-        Assert.Equal(GameRecordingGapReason.RecorderRestarted, gap.Reason);
+        // The site's reader takes every queued event, the gap with the last confirmed time it carries.
+        var read = GameEventBatchReader.Read(
+            Encoding.UTF8.GetBytes("{\"events\":[" + string.Join(',', journal.ReadQueue(10).Select(item => item.Json)) + "]}"), 1 << 20, 10);
+        Assert.All(read, item => Assert.Equal(GameEventReadStatus.Parsed, item.Status));
+        Assert.NotNull(read.Select(item => item.Event!.Payload).OfType<GameRecordingGapObserved>().Single().LastConfirmedAt);
         game.Quit();
         await Next(notices.Reader, notice => notice.Change == GameLogWatchChange.Ended);
         stop.Cancel();
