@@ -289,10 +289,17 @@ public sealed class GameDevicePilotClient : IDisposable
         }
     }
 
+    /// <summary>
+    /// An unreachable site leaves the visit to expire there, as the other capture calls do.
+    /// </summary>
     internal async Task CompleteTerminalCaptureAsync(string secret, GameEventEnvelope anchor, CancellationToken ct)
     {
-        using var request = CaptureRequest("terminal-captures/complete", secret, anchor, null);
-        using var response = await http.SendAsync(request, ct).ConfigureAwait(false);
+        try
+        {
+            using var request = CaptureRequest("terminal-captures/complete", secret, anchor, null);
+            using var response = await http.SendAsync(request, ct).ConfigureAwait(false);
+        }
+        catch (Exception error) when (Unreachable(error, ct)) { }
     }
 
     /// <summary>

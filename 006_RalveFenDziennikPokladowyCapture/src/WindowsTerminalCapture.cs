@@ -48,8 +48,9 @@ public static partial class WindowsTerminalCapture
                         ? (TerminalSampleResult.Captured, frame.Png, frame.Moment)
                         : (TerminalSampleResult.Retry, null, default);
                 }
-                // A window closed or moved during capture fails this frame only.
-                catch (Exception exception) when (exception is COMException or SharpGenException)
+                // A window closed or moved during capture fails this frame only (CreateForWindow
+                // answers E_INVALIDARG for a closed window, which surfaces as ArgumentException).
+                catch (Exception exception) when (exception is COMException or SharpGenException or ArgumentException)
                 {
                     return (TerminalSampleResult.Retry, null, default);
                 }

@@ -71,6 +71,9 @@ internal static class PairingCallback
 					}
 					catch { http.Response.StatusCode = StatusCodes.Status409Conflict; }
 			}
+			// The site sends the browser back this way while the person is not signed in.
+			else if (string.Equals(request.Query["error"].ToString(), "login_required", StringComparison.Ordinal))
+				progress(new PairingProgress(LoginRequired: true));
 		});
 		try { await web.StartAsync(ct); }
 		catch (Exception error) when (error is IOException or System.Net.Sockets.SocketException) { OpenManually(); return; }
