@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Runtime.Versioning;
-using System.Text.Json;
 using Microsoft.AspNetCore.SignalR;
 using RalveFen.Core.GameRecording;
 using RalveFen.DziennikPokladowy.Logs;
@@ -18,8 +17,6 @@ namespace RalveFen.DziennikPokladowy.Local;
 [SupportedOSPlatform("windows")]
 public static class GameSessionPipeline
 {
-    private static readonly TimeSpan Retry = TimeSpan.FromSeconds(5);
-
     /// <summary>
     /// Returns when ct ends, or, with leaveIdleForUpdate, once no game runs and the callback
     /// allows the recorder to go idle. A local storage fault of any part ends the whole pipeline
@@ -77,24 +74,13 @@ public static class GameSessionPipeline
             using (stop)
             {
                 await previous;
+                // The source itself reports a lost endpoint and reconnects until stop ends it.
                 try
                 {
-                    while (true)
+                    await foreach (var sample in telemetry.ReadAsync(session.Context, stop.Token))
                     {
-                        try
-                        {
-                            await foreach (var sample in telemetry.ReadAsync(session.Context, stop.Token))
-                            {
-                                if (await storage.RunAsync(() => journal.AppendLiveTelemetry(session, sample), stop.Token))
-                                    Wake();
-                            }
-                        }
-                        catch (Exception error) when (!stop.IsCancellationRequested && error is HttpRequestException
-                            or IOException or InvalidDataException or JsonException or OperationCanceledException)
-                        {
-                            // The endpoint is absent or dropped the stream; it is asked again below.
-                        }
-                        await Task.Delay(Retry, stop.Token);
+                        if (await storage.RunAsync(() => journal.AppendLiveTelemetry(session, sample), stop.Token))
+                            Wake();
                     }
                 }
                 // The session ended or the pipeline stopped.
