@@ -56,6 +56,19 @@ public sealed class GameDevicePilotClient : IDisposable
             || address.IsLoopback && (address.Scheme == Uri.UriSchemeHttp || address.Scheme == Uri.UriSchemeHttps));
 
     /// <summary>
+    /// The site both programs talk to: RALVEFEN_RECORDER_SITE when set, which must be an absolute
+    /// address IsPilotAddress accepts, otherwise the site itself.
+    /// </summary>
+    public static Uri ResolveSite()
+    {
+        string? value = Environment.GetEnvironmentVariable("RALVEFEN_RECORDER_SITE");
+        if (value is null) return new Uri("https://www.ralvefen.pl/");
+        if (Uri.TryCreate(value, UriKind.Absolute, out Uri? site) &&
+            IsPilotAddress(site)) return site;
+        throw new ArgumentException("Nieprawidłowy adres RalveFena.");
+    }
+
+    /// <summary>
     /// 32 to 256 characters of ASCII letters, digits, '-' or '_', so the secret fits a header as is.
     /// </summary>
     public static bool IsDeviceSecret(string? secret) =>
@@ -164,7 +177,7 @@ public sealed class GameDevicePilotClient : IDisposable
                 var size = page[0].Json.Length;
                 while (taken < page.Length && size + page[taken].Json.Length <= BatchBytes) size += page[taken++].Json.Length;
                 var batch = page[..taken];
-                var body = Encoding.UTF8.GetBytes("{\"events\":[" + string.Join(',', batch.Select(item => item.Json)) + "]}");
+                var body = Batch(batch.Select(item => item.Json));
                 journal.SignalDelivery();
                 var receipts = await send(body, ct).ConfigureAwait(false);
                 if (receipts is null || !receipts.Select(receipt => receipt.EventId).Order(StringComparer.Ordinal)
@@ -262,7 +275,7 @@ public sealed class GameDevicePilotClient : IDisposable
             // as a one-event batch. A later queue run gets Duplicate for it.
             if (!anchorAlreadySent)
             {
-                var body = Encoding.UTF8.GetBytes("{\"events\":[" + JsonSerializer.Serialize(anchor, JsonSerializerOptions.Web) + "]}");
+                var body = Batch([JsonSerializer.Serialize(anchor, JsonSerializerOptions.Web)]);
                 var receipts = await PostEventsAsync(anchor.InstallationId, secret, body, true, ct).ConfigureAwait(false);
                 if (receipts is not [{ Status: GameEventReceiptStatus.Stored or GameEventReceiptStatus.Duplicate }])
                     return GameTerminalCaptureResult.Rejected;
@@ -357,6 +370,10 @@ public sealed class GameDevicePilotClient : IDisposable
     /// <summary>
     /// Network faults, timeouts and unreadable answers; the caller's own cancellation still passes.
     /// </summary>
+    /// <summary>The batch body the site reads: the envelopes' JSON as one events array.</summary>
+    private static byte[] Batch(IEnumerable<string> envelopes) =>
+        Encoding.UTF8.GetBytes("{\"events\":[" + string.Join(',', envelopes) + "]}");
+
     private static bool Unreachable(Exception error, CancellationToken ct) =>
         error is HttpRequestException or IOException or JsonException
         || error is OperationCanceledException && !ct.IsCancellationRequested;

@@ -51,7 +51,7 @@ internal static class Program
         using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
         try
         {
-            var site = ResolveSite();
+            var site = GameDevicePilotClient.ResolveSite();
             switch (args)
             {
                 case ["status"]:
@@ -103,19 +103,6 @@ internal static class Program
             Console.Error.WriteLine(error.Message);
             return 1;
         }
-    }
-
-    /// <summary>
-    /// RecorderHost's rule: RALVEFEN_RECORDER_SITE when set, and it must be an address
-    /// IsPilotAddress accepts; otherwise the production site.
-    /// </summary>
-    private static Uri ResolveSite()
-    {
-        string? value = Environment.GetEnvironmentVariable("RALVEFEN_RECORDER_SITE");
-        if (value is null) return new Uri("https://www.ralvefen.pl/");
-        if (Uri.TryCreate(value, UriKind.Absolute, out Uri? site) &&
-            GameDevicePilotClient.IsPilotAddress(site)) return site;
-        throw new ArgumentException("Nieprawidłowy adres RalveFena.");
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ internal sealed class RecorderHost
     /// Resolved once when the type is first used. An override that is not an absolute address
     /// accepted by IsPilotAddress throws, and that surfaces as a TypeInitializationException.
     /// </summary>
-    internal static readonly Uri Site = ResolveSite();
+    internal static readonly Uri Site = GameDevicePilotClient.ResolveSite();
     internal readonly WindowsUpdates Updates;
     internal volatile bool Hidden;
     internal event Action? DeviceRevoked;
@@ -26,15 +26,6 @@ internal sealed class RecorderHost
     private Task services = Task.CompletedTask;
 
     internal RecorderHost() => Updates = new WindowsUpdates(stop.Token);
-
-    static Uri ResolveSite()
-    {
-        string? value = Environment.GetEnvironmentVariable("RALVEFEN_RECORDER_SITE");
-        if (value is null) return new Uri("https://www.ralvefen.pl/");
-        if (Uri.TryCreate(value, UriKind.Absolute, out Uri? site) &&
-            GameDevicePilotClient.IsPilotAddress(site)) return site;
-        throw new ArgumentException("Nieprawidłowy adres RalveFena.");
-    }
 
     internal void Start()
     {
