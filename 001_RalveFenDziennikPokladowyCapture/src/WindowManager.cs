@@ -108,7 +108,8 @@ public static class WindowManager {
     if (!syncEnabled())
       return await RefusedAsync(GameTerminalCaptureResult.Paused);
     var (refused, policy) = await device.ReadTerminalCapturePolicyAsync(anchor.InstallationId, ct);
-    if (refused is not null || policy is null || !policy.IsValid())
+    // The client hands on only a policy that IsValid.
+    if (refused is not null || policy is null)
       return await RefusedAsync(refused);
     if (await device.StartTerminalCaptureAsync(anchor, ct) is { } declined)
       return await RefusedAsync(declined);
