@@ -87,18 +87,21 @@ public static class RecorderPanelData
         }, JsonSerializerOptions.Web);
     }
     // one committed journal status with the side markers the panel lamp needs; the game counts as
-    // active only while the open session's process is still the same one.
+    // active only while the open session's process is still the same one. A journal not written
+    // yet reads as empty and out of game, and is not created here.
     public static string Status(string database, Func<string, string> readTerminalStatus)
     {
-        var (journal, gameActive) = GameLogJournal.ReadPanelStatus(database);
+        var present = JournalPresent(database);
+        var (journal, gameActive) = present ? GameLogJournal.ReadPanelStatus(database)
+            : (new DziennikPokladowyStatus(0, 0, 0, 0, null, null, null, null, null, null, null), false);
         return JsonSerializer.Serialize(new
         {
             journal,
             syncPaused = new GameSynchronizationPause(database).IsPaused,
             gameActive,
-            storageFull = JournalStorageHealth.IsFull(database),
+            storageFull = present && JournalStorageHealth.IsFull(database),
             terminalStatus = readTerminalStatus(database),
-            retrying = new RecorderDiagnostics(database).IsRetrying(journal.LastDeliveryAcknowledgedAt)
+            retrying = present && new RecorderDiagnostics(database).IsRetrying(journal.LastDeliveryAcknowledgedAt)
         }, JsonSerializerOptions.Web);
     }
     // fixed device and scope bits keep panel decoding independent from runtime enum order.

@@ -121,15 +121,12 @@ internal static class Program
     private static async Task<string> JournalAsync(Uri site, CancellationToken ct) => (await ReadBindingAsync(site, ct)).Journal;
 
     /// <summary>
-    /// The panel's status of the journal in use, with whether this device is paired. A journal
-    /// not written yet has no status of its own.
+    /// The panel's status of the journal in use, with whether this device is paired.
     /// </summary>
     private static async Task<string> StatusAsync(Uri site, CancellationToken ct)
     {
         var (paired, journal) = await ReadBindingAsync(site, ct);
-        var status = File.Exists(journal)
-            ? JsonNode.Parse(RecorderPanelData.Status(journal, ReadTerminalStatus))!.AsObject()
-            : new JsonObject();
+        var status = JsonNode.Parse(RecorderPanelData.Status(journal, ReadTerminalStatus))!.AsObject();
         status["paired"] = paired;
         status["database"] = journal;
         return status.ToJsonString();

@@ -90,6 +90,19 @@ public sealed class PanelTests
     }
 
     [Fact]
+    public void Status_OfAJournalNotWrittenYet_IsEmptyAndOutOfGameWithoutCreatingIt()
+    {
+        using var scratch = new Scratch();
+        var db = scratch.Path("journal.db");
+        RecorderPanelData.SetPaused(db, true);
+        var status = Read<Snapshot>(RecorderPanelData.Status(db, path => path == db ? "Terminal gotowy" : ""));
+        Assert.Equal((0L, 0L, true, false, false, "Terminal gotowy", false),
+            (status.Journal.JournalBytes, status.Journal.PendingEvents, status.SyncPaused, status.GameActive,
+                status.StorageFull, status.TerminalStatus, status.Retrying));
+        Assert.False(File.Exists(db));
+    }
+
+    [Fact]
     public void RecorderDiagnostics_KeepTheNewestEntriesWithinRetention()
     {
         using var scratch = new Scratch();
