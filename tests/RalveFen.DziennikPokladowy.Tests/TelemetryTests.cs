@@ -69,7 +69,7 @@ public class TelemetryTests
     }
 
     [Fact]
-    public async Task Live_source_reports_an_unreachable_endpoint_as_input_unavailable()
+    public async Task Live_source_reports_an_unreachable_endpoint_as_input_unavailable_and_reconnects()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
@@ -77,6 +77,14 @@ public class TelemetryTests
 
         Assert.True(await envelopes.MoveNextAsync());
         Assert.Equal(new GameInputAvailabilityObserved(false), envelopes.Current.Payload);
+        // The game's endpoint comes up later: the same reading connects to it.
+        var frames = Path.GetTempFileName();
+        File.WriteAllText(frames, """{"actor":{"role":1,"balance":1000}}""");
+        await using var server = TelemetryStandIn.Create(frames);
+        await server.StartAsync();
+        Assert.True(await envelopes.MoveNextAsync());
+        Assert.Equal(new GameInputAvailabilityObserved(true), envelopes.Current.Payload);
+        File.Delete(frames);
     }
 
     [Fact]
