@@ -118,6 +118,36 @@ public sealed class SiteTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task LoopbackCallbackReportsLoginRequiredThenLinksThroughTheBrowser()
+    {
+        using var device = new GameRememberedDevice(site);
+        var progress = new System.Collections.Concurrent.ConcurrentQueue<Windows.PairingProgress>();
+        Task? browsing = null;
+        // The Windows app's callback, as JournalModel hands it to LinkAsync; openPage stands in for the browser.
+        var link = await device.LinkAsync((prompt, redeem, ct) => Windows.PairingCallback.OpenAsync(site, prompt, redeem,
+            page =>
+            {
+                browsing = BrowseAsync(page);
+                return true;
+            }, progress.Enqueue, ct), Ct);
+
+        Assert.Equal(GameDevicePairingStatus.Linked, link.Status);
+        await browsing!;
+        Assert.Contains(progress, item => item.LoginRequired == true);
+
+        async Task BrowseAsync(string page)
+        {
+            var (code, port, state) = page.Split('#')[1].Split('.') is [var c, var p, var s] ? (c, p, s) : throw new FormatException(page);
+            // Not signed in yet: the site sends the browser back with login_required first.
+            var loopback = new Uri($"http://127.0.0.1:{port}/ralvefen-dziennik/?state={state}");
+            Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync(loopback + "&error=login_required", Ct)).StatusCode);
+            var approved = await browser.GetAsync($"/polacz-dziennik?code={code}&port={port}&state={state}", Ct);
+            var redeemed = await browser.GetAsync(approved.Headers.Location!, Ct);
+            Assert.Equal(HttpStatusCode.SeeOther, redeemed.StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task SynchronizeSendsThePendingQueueOnceAndCountsRefusedAsBlocked()
     {
         var (device, link) = await LinkedAsync();

@@ -69,7 +69,8 @@ internal static class PairingCallback
 								return Task.CompletedTask;
 							});
 					}
-					catch { http.Response.StatusCode = StatusCodes.Status409Conflict; }
+					// A failed redeem ends the callback with its error instead of leaving pairing waiting.
+					catch (Exception error) { http.Response.StatusCode = StatusCodes.Status409Conflict; finished.TrySetException(error); }
 			}
 			// The site sends the browser back this way while the person is not signed in.
 			else if (string.Equals(request.Query["error"].ToString(), "login_required", StringComparison.Ordinal))
