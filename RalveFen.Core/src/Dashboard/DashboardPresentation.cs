@@ -20,7 +20,7 @@ namespace RalveFen.Core.Dashboard
         /// Null counts as invalid; both bounds are inclusive.
         /// </summary>
         public static bool IsValidInterval(int? seconds) =>
-            seconds is int clock && clock is >= MinIntervalSeconds and <= MaxIntervalSeconds;
+            seconds is int value && value is >= MinIntervalSeconds and <= MaxIntervalSeconds;
     }
 
     public sealed record FeaturePresentation(

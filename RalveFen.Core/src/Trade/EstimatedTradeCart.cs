@@ -64,10 +64,10 @@ public sealed record TradeCartCalculationInput(
         var extraCost = TradeCalculationInput.SumKnown(enabled.Select(item => item.ExtraCost));
         // Totals every shared cost except profit share, priced on the cart amount, so they come
         // off the base before the profit share is taken.
-        var profitShareCosts = TradeCalculationInput.SumKnown(
+        var nonShareCosts = TradeCalculationInput.SumKnown(
             SharedCosts.Where(item => item.Unit is not TradeExtraCostUnit.ProfitShare)
                 .Select(item => TradeCalculationInput.ItemAmount(item, amount)));
-        var shareBase = spread - extraCost - profitShareCosts;
+        var shareBase = spread - extraCost - nonShareCosts;
         // A loss gives a base of 0, not a negative share; for example spread 100, extra 20 and
         // other costs 130 give 0 rather than -50. A null base stays null.
         if (shareBase is { } value) shareBase = Math.Max(0m, value);
