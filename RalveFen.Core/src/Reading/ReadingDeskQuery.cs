@@ -12,10 +12,9 @@ public sealed record ReadingDiscussionSyncPolicy(Guid Version, bool Enabled = fa
  {
   // The record constructor accepts any interval, including zero or negative values. Nothing checks
   // it until Validate is called, so callers must run Validate before relying on the interval.
-  var _intervalMinutes=IntervalMinutes;
   // Bounds are inclusive, so 5 and 1440 pass and 4 or 1441 throw. 1440 is 24 × 60, so the longest
   // allowed interval is exactly one day. The default of 20 minutes lies inside this range.
-  if (_intervalMinutes is <5 or>1440)
+  if (IntervalMinutes is <5 or>1440)
    throw new ArgumentException("Wybierz odstęp od 5 minut do 24 godzin.");
  }
 }
