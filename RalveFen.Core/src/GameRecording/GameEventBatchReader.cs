@@ -96,7 +96,7 @@ public static class GameEventBatchReader
             return new GameEventReadResult(id, GameEventReadStatus.InvalidEnvelope);
         // This is checked before deserializing, so a payload of another version is never bound to
         // the version 1 model.
-        if (version != 1)
+        if (version != GameEventEnvelope.CurrentSchemaVersion)
             return new GameEventReadResult(id, GameEventReadStatus.UnsupportedVersion);
         try
         {
@@ -196,13 +196,13 @@ public static class GameEventBatchReader
                 Enum.IsDefined(activity.Activity) && activity.Ordinal is >= 0 and < 64,
             GameFlightObserved flight => envelope.Source == GameEventSource.LocalTelemetry &&
                 envelope.Place is null &&
-                flight.Ship is { KeyNamespace: "game-ship-class" } &&
+                flight.Ship is { KeyNamespace: GameCatalogKeySpace.ShipClass } &&
                 ValidReference(flight.Ship) && Enum.IsDefined(flight.Change) &&
                 ValidInstrument(flight.SpeedInMetresPerSecond) &&
                 ValidInstrument(flight.RadarAltitudeInMetres),
             GameLandingGearObserved gear => envelope.Source == GameEventSource.LocalTelemetry &&
                 envelope.Place is null &&
-                gear.Ship is { KeyNamespace: "game-ship-class" } &&
+                gear.Ship is { KeyNamespace: GameCatalogKeySpace.ShipClass } &&
                 ValidReference(gear.Ship) && Enum.IsDefined(gear.Previous) &&
                 Enum.IsDefined(gear.State) && gear.Previous != gear.State,
             _ => false
