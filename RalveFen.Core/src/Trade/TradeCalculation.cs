@@ -10,7 +10,7 @@ public sealed record TradeCalculationInput(
 	public IReadOnlyList<TradeCostItem>? Costs { get; init; }
 
     public bool IsValid =>
-        Amount > 0 && Amount <= 1_000_000 && ValidPrice(BuyPrice) && ValidPrice(SellPrice) &&
+        Amount > 0 && Amount <= TradeQuery.MaximumAmount && ValidPrice(BuyPrice) && ValidPrice(SellPrice) &&
         ValidQuantity(Stock) && ValidQuantity(Demand) &&
         (Costs is not null
             ? Costs.All(ValidCost)
@@ -95,7 +95,7 @@ public sealed record TradeCalculationInput(
         _ => false
     };
 
-    private static bool ValidPrice(decimal? price) => price is null or (> 0 and <= 100_000_000);
+    private static bool ValidPrice(decimal? price) => price is null or (> 0 and <= TradeOffer.MaximumUnitPrice);
     private static bool ValidQuantity(decimal? amount) => amount is null or (>= 0 and <= 1_000_000);
 }
 

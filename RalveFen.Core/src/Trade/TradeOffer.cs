@@ -89,7 +89,7 @@ public sealed record TradeOffer(
 			// the selected price time. With no selected time, any qualifying reading wins.
 			return terminal is { Historical: false }
 				&& terminal.PricePerScu is > 0
-					and <= 100_000_000
+					and <= MaximumUnitPrice
 				&& (SelectedPriceAt is not { } selected
 					|| terminal.CapturedAt > selected)
 					? terminal
