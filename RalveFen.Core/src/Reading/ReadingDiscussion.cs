@@ -26,7 +26,7 @@ public sealed record ReadingDiscussion(
     bool ReceiveFromForum = true,
     DateTimeOffset? ReceivedAt = null,
     string? ReceiveStatus = null,
-    int LocalMaxCharacters = 10_000,
+    int LocalMaxCharacters = ReadingLocalCommentPolicy.StorageMaxCharacters,
     bool UseDiscussionHeading = false,
     bool GuestsEnabled = false,
     bool? GuestsOverride = null,

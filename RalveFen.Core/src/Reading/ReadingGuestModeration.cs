@@ -8,7 +8,7 @@ public sealed record ReadingModerationPage(IReadOnlyList<ReadingModerationCommen
 /// <summary>
 /// Omitted settings default to null strings, a 10000-character limit and moderation on.
 /// </summary>
-public sealed record ReadingGuestForm(bool Enabled, string? Token = null, string? SiteKey = null, string? Binding = null, int MaxCharacters = 10000, bool Moderated = true);
+public sealed record ReadingGuestForm(bool Enabled, string? Token = null, string? SiteKey = null, string? Binding = null, int MaxCharacters = ReadingLocalCommentPolicy.StorageMaxCharacters, bool Moderated = true);
 
 public sealed record ReadingGuestInput(Guid OperationId, string Name, string Text, string Challenge, string Binding);
 
