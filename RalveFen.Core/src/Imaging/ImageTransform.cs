@@ -10,15 +10,15 @@ public sealed record ImageTransform(
 {
     public static ImageTransform DefaultDisplay { get; } = new();
     public static ImageTransform DefaultThumbnail { get; } = new(MaxWidth: 640, MaxHeight: 640);
-    public static ImageTransform DefaultFull { get; } = new("copy", MaxWidth: 8192, MaxHeight: 8192);
+    public static ImageTransform DefaultFull { get; } = new("copy", MaxWidth: ImageRecipe.MaximumDimension, MaxHeight: ImageRecipe.MaximumDimension);
 
     public bool Poster { get; init; }
 
     public void Validate()
     {
         if (Format is not ("auto" or "copy" or "webp" or "avif" or "png")
-            || MaxWidth is < 1 or > 8192
-            || MaxHeight is < 1 or > 8192
+            || MaxWidth is < 1 or > ImageRecipe.MaximumDimension
+            || MaxHeight is < 1 or > ImageRecipe.MaximumDimension
             || SkipKiB is < 0 or > 50_000
             || WebPQuality is < 1 or > 100
             || AvifQuality is < 1 or > 100
