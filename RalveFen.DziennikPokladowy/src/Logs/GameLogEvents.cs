@@ -189,14 +189,14 @@ public static partial class GameLogEvents
     {
         if (Field(line, "shopName") is not { } shopName || !Guid.TryParse(Field(line, "resourceGUID"), out Guid commodity))
             return null;
-        // Price is per SCU while quantity is logged in cSCU and must carry the " cSCU" suffix.
-        if (ReadNumber(Field(line, "price")) is not { } unitPriceAuecPerScu || unitPriceAuecPerScu <= 0
+        // Price is the total while quantity is logged in cSCU and must carry the " cSCU" suffix.
+        if (ReadNumber(Field(line, "price")) is not { } totalAuec || totalAuec <= 0
             || Field(line, "quantity") is not { } quantityField || !quantityField.EndsWith(" cSCU", StringComparison.Ordinal)
             || ReadNumber(quantityField[..^" cSCU".Length]) is not { } quantityCentiScu || quantityCentiScu <= 0)
             return null;
         // Converts cSCU to SCU, e.g. 250 cSCU becomes 2.5 SCU; the raw logged value is kept
         // alongside.
-        return new CargoPurchaseRequested(observedAt, shopName, commodity, quantityCentiScu / 100m, unitPriceAuecPerScu,
+        return new CargoPurchaseRequested(observedAt, shopName, commodity, quantityCentiScu / 100m, totalAuec,
             ReadNumber(Field(line, "shopPricePerCentiSCU")), ReadBoxes(line)) { LoggedQuantityCentiScu = quantityCentiScu, AutoLoading = ReadAutoLoading(line) };
     }
 
@@ -204,11 +204,11 @@ public static partial class GameLogEvents
     {
         // Unlike purchases, sale quantity is logged directly in SCU, so no conversion is applied.
         if (Field(line, "shopName") is not { } shopName || !Guid.TryParse(Field(line, "resourceGUID"), out Guid commodity)
-            || ReadNumber(Field(line, "amount")) is not { } unitPriceAuecPerScu || unitPriceAuecPerScu <= 0
+            || ReadNumber(Field(line, "amount")) is not { } totalAuec || totalAuec <= 0
             || ReadNumber(Field(line, "quantity")) is not { } quantityScu || quantityScu <= 0)
             return null;
         return new CargoSaleRequested(observedAt, shopName, commodity, quantityScu, Field(line, "transactionMode"),
-            unitPriceAuecPerScu, ReadAutoLoading(line), ReadBoxes(line));
+            totalAuec, ReadAutoLoading(line), ReadBoxes(line));
     }
 
     /// <summary>
