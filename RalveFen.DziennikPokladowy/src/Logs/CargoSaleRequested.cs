@@ -30,7 +30,7 @@ public sealed record CargoSaleRequested(
     /// </summary>
     private bool MatchesCargoBoxes()
     {
-        decimal remainingCentiScu = LoggedQuantity;
+        decimal remainingScu = LoggedQuantity;
         foreach ( var box in Boxes )
         {
             // Counts must be whole and positive and sizes at least one, and no box may overshoot
@@ -38,15 +38,15 @@ public sealed record CargoSaleRequested(
             if ( box.SizeScu < decimal.One ||
                 box.Count <= decimal.Zero ||
                 box.Count != decimal.Truncate( box.Count ) ||
-                box.Count > remainingCentiScu / box.SizeScu )
+                box.Count > remainingScu / box.SizeScu )
             {
                 return false;
             }
 
-            remainingCentiScu -= box.SizeScu * box.Count;
+            remainingScu -= box.SizeScu * box.Count;
         }
 
         // An empty box list never matches.
-        return Boxes.Length > 0 && remainingCentiScu == decimal.Zero;
+        return Boxes.Length > 0 && remainingScu == decimal.Zero;
     }
 }
