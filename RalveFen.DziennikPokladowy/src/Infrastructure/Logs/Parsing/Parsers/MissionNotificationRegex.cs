@@ -12,7 +12,7 @@ namespace RalveFen.DziennikPokladowy.Infrastructure.Logs.Parsing.Parsers;
 /// The shared tail <c>[Team_CoreGameplayFeatures][Missions][Comms]</c> is
 /// required and must end the text. The trailing <c>[Notice]</c> is optional.
 /// </summary>
-public static partial class CueQueueRegex
+public static partial class MissionNotificationRegex
 {
     [GeneratedRegex(@"\ANew Objective: Deliver (?<delivered>[0-9]{1,7}) */ *(?<required>[0-9]{1,7}) SCU of (?<route>[\p{L}\p{M}\p{N} .,&'’()_\-/]{3,210}): *"" \[[0-9]{1,10}\] to queue\. New queue size: [0-9]{1,10}, MissionId: \[(?<mission>[0-9a-fA-F-]{36})\], ObjectiveId: \[(?<objective>dropoff_[0-9a-fA-F-]{36}_[0-9]{1,6})\] \[Team_CoreGameplayFeatures\]\[Missions\]\[Comms\](?:\[Notice\])?\z", RegexOptions.CultureInvariant)]
     public static partial Regex DeliveryObjectiveRegex();

@@ -11,7 +11,7 @@ namespace RalveFen.DziennikPokladowy.Infrastructure.Logs.Parsing.Parsers;
 /// up to five digits as <c>code</c>. These must be followed by whitespace or
 /// the end of the text.
 /// </summary>
-public static partial class JumptownRegex
+public static partial class ErrorPopupRegex
 {
     [GeneratedRegex(@"\AerrorCode=(?<code>[0-9]{1,5})(?:\s|\z)", RegexOptions.CultureInvariant)]
     public static partial Regex ErrorCodeRegex();
