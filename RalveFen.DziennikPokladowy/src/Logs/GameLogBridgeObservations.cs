@@ -84,9 +84,9 @@ internal static partial class GameLogBridgeObservations
         // leaves the group empty, so the parse fails rather than throwing.
         if (message.StartsWith(ErrorPopup.AsSpan(), StringComparison.Ordinal))
         {
-            var code = PopupPattern().Match(message[ErrorPopup.Length..].ToString());
+            var match = PopupPattern().Match(message[ErrorPopup.Length..].ToString());
             return ushort.TryParse(
-                code.Groups["code"].ValueSpan,
+                match.Groups["code"].ValueSpan,
                 NumberStyles.None,
                 CultureInfo.InvariantCulture,
                 out var value

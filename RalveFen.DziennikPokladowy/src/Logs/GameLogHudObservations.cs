@@ -79,7 +79,7 @@ internal static partial class GameLogHudObservations
         var content = message[NoticePrefix.Length..];
 
         // A HUD code is a run of one to ten digits, ending the line or followed by a space, comma or bracket.
-        static bool Available(ReadOnlySpan<char> code)
+        static bool IsHudCode(ReadOnlySpan<char> code)
         {
             var digits = 0;
             while (digits < code.Length && char.IsAsciiDigit(code[digits]))
@@ -95,7 +95,7 @@ internal static partial class GameLogHudObservations
         if (current > 0)
         {
             var evidence = content[(current + CurrentSuffix.Length)..];
-            return Available(evidence) ? content[..current] : default;
+            return IsHudCode(evidence) ? content[..current] : default;
         }
 
         // In the earlier format, the last "\" [" must be followed by 1 to 16 digits and a ']'.
