@@ -193,7 +193,7 @@ public sealed partial class GameLogJournal : IDisposable, IGameSessionJournal
         if (tail is not null && anchorChanged) throw new GameLogChangedException();
         // A gap is recorded only for a session-bound read.
         var inferredRotation = anchorChanged && active.Since != DateTimeOffset.MinValue;
-        var rotations = 0;
+        var added = 0;
         if (!OperatingSystem.IsWindows() && cursor is null && active.Since != DateTimeOffset.MinValue
             && File.GetLastWriteTimeUtc(log.SafeFileHandle) < active.Since.UtcDateTime)
         {
@@ -226,14 +226,14 @@ public sealed partial class GameLogJournal : IDisposable, IGameSessionJournal
             }
             // Save commits this transaction. The first result field sums the newly stored events
             // of the whole call.
-            rotations += Save(replay, active.Key, cursor, frames);
+            added += Save(replay, active.Key, cursor, frames);
         }
         // The start anchor is taken once and re-checked before every batch, so a file replaced
         // during the import aborts it.
         var anchorLength = Math.Min(AnchorBytes, length);
         var anchor = Fingerprint(log, anchorLength);
         var lineOffset = cursor.Offset;
-        var finalBatchHasTail = false;
+        var hasMarketLayout = false;
         foreach (var lines in CompleteGameLogLines.Read(log, lineOffset, length).Chunk(BatchLines))
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -247,17 +247,16 @@ public sealed partial class GameLogJournal : IDisposable, IGameSessionJournal
                 .Select(line => GameLogEvents.ReadCandidate(line.Text!, active.Since)).OfType<GameEvent>();
             if (tail is not null)
                 events = events.Where(line => line.ObservedAt <= tail.Value.ObservedEndAt);
-            var logRotated = false;
-            rotations += SaveLogBatch(db, active, next, events,
-                out logRotated);
+            added += SaveLogBatch(db, active, next, events,
+                out var marketLayout);
             // Set when any batch stored a market-layout event.
-            finalBatchHasTail |= logRotated;
+            hasMarketLayout |= marketLayout;
             cursor = next;
         }
         // The returned offset is where the next call resumes.
-        return new(rotations, QueueCounts().Pending, cursor.Offset, anchorChanged)
+        return new(added, QueueCounts().Pending, cursor.Offset, anchorChanged)
         {
-            HasMarketLayout = finalBatchHasTail,
+            HasMarketLayout = hasMarketLayout,
         };
     }
 
