@@ -112,21 +112,21 @@ internal sealed class LinuxDeviceCredentialVault(string executable, TimeSpan tim
     {
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeoutSource.CancelAfter(timeout);
-        using var stale = new Process { StartInfo = new ProcessStartInfo(executable) {
+        using var process = new Process { StartInfo = new ProcessStartInfo(executable) {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true } };
-        foreach (var argument in args) stale.StartInfo.ArgumentList.Add(argument);
+        foreach (var argument in args) process.StartInfo.ArgumentList.Add(argument);
         try
         {
-            if (!stale.Start()) throw new Win32Exception();
+            if (!process.Start()) throw new Win32Exception();
             // Both readers start before input is written, so a filled pipe cannot stall the child.
-            var output = ReadBoundedAsync(stale.StandardOutput, timeoutSource);
-            var error = ReadBoundedAsync(stale.StandardError, timeoutSource);
-            await WriteInputAsync(stale.StandardInput, input, ct);
-            await stale.WaitForExitAsync(timeoutSource.Token);
+            var output = ReadBoundedAsync(process.StandardOutput, timeoutSource);
+            var error = ReadBoundedAsync(process.StandardError, timeoutSource);
+            await WriteInputAsync(process.StandardInput, input, ct);
+            await process.WaitForExitAsync(timeoutSource.Token);
             // The reads are awaited after exit. An oversized stream has already cancelled the
             // shared token and throws here.
-            return (stale.ExitCode, await output, await error);
+            return (process.ExitCode, await output, await error);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -148,7 +148,7 @@ internal sealed class LinuxDeviceCredentialVault(string executable, TimeSpan tim
             {
                 // Kill errors are ignored because the process may exit between the check and the
                 // kill.
-                if (!stale.HasExited) stale.Kill(entireProcessTree: true);
+                if (!process.HasExited) process.Kill(entireProcessTree: true);
             }
             catch (Exception error) when (error is InvalidOperationException or NotSupportedException
                 or Win32Exception) { }

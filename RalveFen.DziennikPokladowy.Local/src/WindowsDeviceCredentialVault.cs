@@ -120,26 +120,26 @@ internal sealed class WindowsDeviceCredentialVault(string directory) : IDeviceCr
     private static byte[] Transform(byte[] input, byte[] entropy, bool encrypt)
     {
         // both buffers stay pinned so their addresses remain valid during the native call.
-        var data = GCHandle.Alloc(input, GCHandleType.Pinned);
+        var inputHandle = GCHandle.Alloc(input, GCHandleType.Pinned);
         try
         {
-            var clue = GCHandle.Alloc(entropy, GCHandleType.Pinned);
+            var entropyHandle = GCHandle.Alloc(entropy, GCHandleType.Pinned);
             try
             {
-                Blob data_input = new()
+                Blob inputBlob = new()
                 {
                     Size = input.Length,
-                    Bytes = data.AddrOfPinnedObject()
+                    Bytes = inputHandle.AddrOfPinnedObject()
                 };
-                Blob clue_input = new()
+                Blob entropyBlob = new()
                 {
                     Size = entropy.Length,
-                    Bytes = clue.AddrOfPinnedObject()
+                    Bytes = entropyHandle.AddrOfPinnedObject()
                 };
                 var ok = encrypt
-                    ? CryptProtectData(ref data_input, 0, ref clue_input, 0, 0,
+                    ? CryptProtectData(ref inputBlob, 0, ref entropyBlob, 0, 0,
                         CryptProtectUiForbidden, out var output)
-                    : CryptUnprotectData(ref data_input, 0, ref clue_input, 0, 0,
+                    : CryptUnprotectData(ref inputBlob, 0, ref entropyBlob, 0, 0,
                         CryptProtectUiForbidden, out output);
                 if (!ok) throw new GameCredentialStoreUnavailableException();
                 try
@@ -165,12 +165,12 @@ internal sealed class WindowsDeviceCredentialVault(string directory) : IDeviceCr
             }
             finally
             {
-                clue.Free();
+                entropyHandle.Free();
             }
         }
         finally
         {
-            data.Free();
+            inputHandle.Free();
         }
     }
     // layout matches DATA_BLOB, whose two fields are a byte count and its pointer.
