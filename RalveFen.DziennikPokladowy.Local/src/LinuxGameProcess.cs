@@ -153,24 +153,24 @@ internal sealed partial class LinuxGameProcess(string procRoot,
             !uint.TryParse(device[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture,
                 out var minor))
             return null;
-        var executable = InstallationDirectory(fields[5]);
+        var installation = InstallationDirectory(fields[5]);
         // The file now at the path must have the mapped device and inode, so a replaced file is
         // refused.
-        return executable is not null && LinuxLogFileIdentity.Read(fields[5]) is { } identity &&
+        return installation is not null && LinuxLogFileIdentity.Read(fields[5]) is { } identity &&
                identity.DeviceMajor == major && identity.DeviceMinor == minor && identity.Inode == inode
-                ? executable : null;
+                ? installation : null;
     }
 
     private static string? InstallationDirectory(string executable)
     {
-        var cwd = Path.GetDirectoryName(executable);
+        var bin64 = Path.GetDirectoryName(executable);
         // Requiring the normalized path to equal the input rejects links and non-canonical
         // spellings.
-        return cwd is not null && Path.GetFileName(cwd).Equals("Bin64", StringComparison.OrdinalIgnoreCase) &&
+        return bin64 is not null && Path.GetFileName(bin64).Equals("Bin64", StringComparison.OrdinalIgnoreCase) &&
                Path.GetFileName(executable).Equals(ExecutableName, StringComparison.OrdinalIgnoreCase) &&
                LinuxLogFileIdentity.IsRegularFile(executable) &&
                LinuxGameLogDiscovery.NormalizedPath(executable) == executable
-            ? Path.GetDirectoryName(cwd!) : null;
+            ? Path.GetDirectoryName(bin64!) : null;
     }
 
     private static (string? Uid, char? State) ReadStatus(string path)

@@ -123,15 +123,15 @@ internal sealed class WindowsGameProcess : IGameProcessLookup
         if (process.IsInvalid || user is null)
             return null;
         // authorize the session recorded for this process, not whatever session owns the service now.
-        if (!OpenProcessToken(process, 8, out var access))
+        if (!OpenProcessToken(process, 8, out var token))
             return null;
-        using (access)
+        using (token)
         {
             // 4 is the size of the int that receives the session id.
-            if (!GetTokenInformation(access, 12, out var sessionId, 4, out _) ||
+            if (!GetTokenInformation(token, 12, out var sessionId, 4, out _) ||
                 sessionId != session)
                 return null;
-            using var identity = new WindowsIdentity(access.DangerousGetHandle());
+            using var identity = new WindowsIdentity(token.DangerousGetHandle());
             // the token's user SID must equal the service's user SID; another account in the same
             // session is rejected.
             if (identity.User != user)
