@@ -14,8 +14,8 @@ public static class RecorderPanelData
     {
         // the list pattern must match the whole array, so "save 7" or "save 7 500 x" fall to the
         // ArgumentException, as does day or megabyte text that is not an integer; only "clear"
-        // passes true, and "read" leaves cleared null.
-        long? saved = action switch
+        // passes true, and "read" leaves removed null.
+        long? removed = action switch
         {
             ["read"] => null,
             ["clear"] => GameLogJournal.MaintainRetention(database, null, true),
@@ -27,19 +27,19 @@ public static class RecorderPanelData
         };
         // settings are read back after any change, so the panel shows what was stored rather than
         // an echo of the request.
-        var (saved_settings, pending) = GameLogJournal.ReadRetention(database);
+        var (settings, removable) = GameLogJournal.ReadRetention(database);
         return JsonSerializer.Serialize(new
         {
-            days = saved_settings.Days,
-            megabytes = saved_settings.Megabytes,
-            removable = pending,
-            removed = saved
+            days = settings.Days,
+            megabytes = settings.Megabytes,
+            removable,
+            removed
         }, JsonSerializerOptions.Web);
     }
     // diagnostics stay a typed local JSON payload; absent or older files and rows remain readable.
     public static string Diagnostics(string database)
     {
-        var (read, earlierVersion) = new RecorderDiagnostics(database).Read();
+        var (read, readable) = new RecorderDiagnostics(database).Read();
         var entries = read.ToList();
         // an independent durable marker remains visible even if its earlier entry has been pruned.
         if (JournalStorageHealth.IsFull(database))
@@ -79,11 +79,11 @@ public static class RecorderPanelData
             entries.Add(new RecorderDiagnosticEntry(null, "error",
                 "Nie można odczytać kolejki wysyłki", "Dziennik lokalny jest chwilowo niedostępny.", "queue"));
         }
-        // earlierVersion passes through unchanged from Read.
+        // readable passes through unchanged from Read.
         return JsonSerializer.Serialize(new
         {
             entries,
-            available = earlierVersion
+            available = readable
         }, JsonSerializerOptions.Web);
     }
     // one committed journal status with the side markers the panel lamp needs; the game counts as
