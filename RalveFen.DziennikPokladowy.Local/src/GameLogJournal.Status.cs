@@ -184,7 +184,7 @@ ORDER BY recent.ObservedAt DESC, recent.EventId DESC;";
         // Sizes of the main file and of its WAL sidecar are reported separately.
         var storedSize = new FileInfo(path).Length;
         var walSize = WalSize(path + "-wal");
-        var result = new DziennikPokladowyStatus(
+        return new DziennikPokladowyStatus(
             storedSize, walSize, row.GetInt64(0), row.GetInt64(1), ReadStatusTime(row, 2),
             ReadStatusTime(row, 3), ReadStatusTime(row, 4),
             row.IsDBNull(5) ? null : row.GetBoolean(5),
@@ -201,7 +201,6 @@ ORDER BY recent.ObservedAt DESC, recent.EventId DESC;";
             LastDeliveryAttemptAt = lastAttempt,
             LastDeliveryAcknowledgedAt = lastAcknowledgement,
         };
-        return result;
     }
 
     private static (DateTimeOffset? Attempted, DateTimeOffset? Acknowledged, DateTimeOffset? Saved) ReadActivityTimes(SqliteConnection connection)

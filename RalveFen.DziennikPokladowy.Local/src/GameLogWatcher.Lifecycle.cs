@@ -15,14 +15,13 @@ public static partial class GameLogWatcher
         Action<GameLogWatchNotice> onSaved,
         CancellationToken ct = default)
     {
-        var storage = new GameJournalWriteRetry(null);
         return WatchLifecycleAsync(
             logPath,
             context,
             journal,
             onSaved,
             ct,
-            storage);
+            new GameJournalWriteRetry(null));
     }
 
     internal static Task WatchLifecycleAsync(
@@ -116,13 +115,12 @@ public static partial class GameLogWatcher
                         // EndedWhileRecorderStopped.
                         if (IsActive(existing))
                         {
-                            var resume = new GameLogWatchNotice(
+                            onSaved(new GameLogWatchNotice(
                                 existing,
                                 GameLogWatchChange.Resumed,
                                 null,
                                 null,
-                                ProcessProof(clock));
-                            onSaved(resume);
+                                ProcessProof(clock)));
                             await WatchLifecycleReads(existing);
                         }
                         else

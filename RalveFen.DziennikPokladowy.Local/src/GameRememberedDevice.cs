@@ -607,8 +607,7 @@ public sealed class GameRememberedDevice : IDisposable
         {
             // Deleting, renaming or recreating the marker changes its identity, so an old handle
             // stops being current.
-            var current = RecorderFiles.Identity(path);
-            return current == identity;
+            return RecorderFiles.Identity(path) == identity;
         }
         public void Dispose() => file.Dispose();
     }

@@ -34,7 +34,7 @@ internal static class CompleteGameLogLines
         {
             // Reads never run past length, so bytes appended after the caller measured the file
             // are left for a later pass.
-            var read = file.Read(buffer, 0, (int)Math.Min((long)buffer.Length, length - offset));
+            var read = file.Read(buffer, 0, (int)Math.Min(buffer.Length, length - offset));
             if (read == 0) yield break;
             for (var index = 0; index < read; index++)
             {
