@@ -25,7 +25,7 @@ internal sealed class GameJournalWriteRetry
 		? error.HResult is unchecked((int)0x80070070) or unchecked((int)0x80070027)
 		: OperatingSystem.IsLinux() && error.HResult == NoSpaceLeft;
 
-	private static bool IsFull(Exception error) => error is SqliteException { SqliteErrorCode: 13 } || error is IOException io && IsFileSystemFull(io);
+	private static bool IsFull(Exception error) => error is SqliteException { SqliteErrorCode: SQLitePCL.raw.SQLITE_FULL } || error is IOException io && IsFileSystemFull(io);
 
 	internal Task RunAsync(Action write, CancellationToken ct) => RunAsync(() =>
 	{
