@@ -12,7 +12,7 @@ public sealed partial class GameLogJournal
     /// ReadStatus reads columns by index: 0–2 queue, 3–4 last log and telemetry, 5–6 last presence,
     /// 7–12 open session, 13–14 current presence, 15 last other current telemetry.
     /// </summary>
-    private const string statusQuery =
+    private const string StatusQuery =
         "WITH OpenSession AS (\n"
         + "    SELECT Contents, json_extract(Contents, '$.startedAt') AS StartedAt,\n"
         + "        json_extract(Contents, '$.context.sessionId') AS SessionId\n"
@@ -174,7 +174,7 @@ ORDER BY recent.ObservedAt DESC, recent.EventId DESC;";
         using var connection = OpenReadOnlyDatabase(path);
         var (lastAttempt, lastAcknowledgement, lastSave) = ReadActivityTimes(connection);
         using var command = connection.CreateCommand();
-        command.CommandText = statusQuery;
+        command.CommandText = StatusQuery;
         command.Parameters.AddWithValue("$log", (int)GameEventSource.GameLog);
         command.Parameters.AddWithValue("$telemetry", (int)GameEventSource.LocalTelemetry);
         using var row = command.ExecuteReader();

@@ -354,15 +354,15 @@ public sealed class GameRememberedDevice : IDisposable
             {
                 NotifyFilter = NotifyFilters.FileName
             };
-            void Record(object? _, FileSystemEventArgs change)
+            void StopIfMarkerChanged(object? _, FileSystemEventArgs change)
             {
                 // Only a marker whose identity changed stops the wait. Events that leave the held
                 // marker current are ignored.
                 if (marker.IsCurrent()) return;
                 try { watchUntil.Cancel(); } catch (ObjectDisposedException) { }
             }
-            watcher.Deleted += Record;
-            watcher.Renamed += Record;
+            watcher.Deleted += StopIfMarkerChanged;
+            watcher.Renamed += StopIfMarkerChanged;
             watcher.EnableRaisingEvents = true;
             // Checked again after the watcher starts, because the marker could have been removed
             // before EnableRaisingEvents and no event would then arrive.

@@ -95,7 +95,7 @@ public sealed class JournalStorageHealth : IDisposable
             // GetLock asks about a shared lock, so only a conflicting exclusive lock is reported.
             // With no conflict the type is replaced by the unlocked value, which reads as not
             // full.
-            return ReadLock(stream.SafeFileHandle, GetLock, ref region) == 0 && region.Type == ExclusiveLock;
+            return Fcntl(stream.SafeFileHandle, GetLock, ref region) == 0 && region.Type == ExclusiveLock;
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return false; }
     }
@@ -125,7 +125,7 @@ public sealed class JournalStorageHealth : IDisposable
     }
 
     [DllImport("libc", EntryPoint = "fcntl")]
-    private static extern int ReadLock(SafeFileHandle fd, int command, ref FileRegion region);
+    private static extern int Fcntl(SafeFileHandle fd, int command, ref FileRegion region);
 
     [StructLayout(LayoutKind.Sequential)]
     private struct FileRegion
