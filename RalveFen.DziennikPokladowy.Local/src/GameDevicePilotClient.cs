@@ -367,13 +367,13 @@ public sealed class GameDevicePilotClient : IDisposable
         _ => GameTerminalCaptureResult.Rejected
     };
 
-    /// <summary>
-    /// Network faults, timeouts and unreadable answers; the caller's own cancellation still passes.
-    /// </summary>
     /// <summary>The batch body the site reads: the envelopes' JSON as one events array.</summary>
     private static byte[] Batch(IEnumerable<string> envelopes) =>
         Encoding.UTF8.GetBytes("{\"events\":[" + string.Join(',', envelopes) + "]}");
 
+    /// <summary>
+    /// Network faults, timeouts and unreadable answers; the caller's own cancellation still passes.
+    /// </summary>
     private static bool Unreachable(Exception error, CancellationToken ct) =>
         error is HttpRequestException or IOException or JsonException
         || error is OperationCanceledException && !ct.IsCancellationRequested;
