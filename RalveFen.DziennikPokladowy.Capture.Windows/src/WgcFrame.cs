@@ -86,17 +86,17 @@ internal static partial class WgcFrame
             finally { context.Unmap(staging, 0); }
             if (png is null)
                 return null;
-            var changed = false;
+            var handedOver = false;
             try
             {
                 // A close, resize or change of monitor or colour space during encoding discards
                 // the result.
                 if (Volatile.Read(in closed) != 0 || item.Size.Width != size.Width || item.Size.Height != size.Height || !canAcquire() || WindowCaptureDisplay.Read(hwnd) != display)
                     return null;
-                changed = true;
+                handedOver = true;
                 return (moment, png);
             }
-            finally { if (!changed) CryptographicOperations.ZeroMemory(png); }
+            finally { if (!handedOver) CryptographicOperations.ZeroMemory(png); }
         }
         finally { pool.FrameArrived -= Arrived; item.Closed -= ItemClosed; }
     }
