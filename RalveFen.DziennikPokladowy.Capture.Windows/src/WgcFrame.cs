@@ -115,9 +115,9 @@ internal static partial class WgcFrame
     }
     private static IDirect3DDevice ProjectDevice(ID3D11Device device)
     {
-        using var dxgi = ((ComObject)device).QueryInterface<Vortice.DXGI.IDXGIDevice>();
-        Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(((CppObject)dxgi).NativePointer, out var raw));
-        try { return (IDirect3DDevice)MarshalInterface<IDirect3DDevice>.FromAbi(raw); }
+        using var dxgi = device.QueryInterface<Vortice.DXGI.IDXGIDevice>();
+        Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out var raw));
+        try { return MarshalInterface<IDirect3DDevice>.FromAbi(raw); }
         finally { Marshal.Release(raw); }
     }
 }
