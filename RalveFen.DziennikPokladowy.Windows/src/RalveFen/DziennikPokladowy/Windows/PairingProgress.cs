@@ -58,7 +58,7 @@ internal static class PairingCallback
 						// Accepts 8 to 256 characters of ASCII letters, digits, '-' or '_'.
 						var allowed = code.Length is <= 256 and >= 8 && code.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_');
 						var ready = allowed && await redeem(code, ct);
-						http.Response.StatusCode = ready ? 303 : 409;
+						http.Response.StatusCode = ready ? StatusCodes.Status303SeeOther : StatusCodes.Status409Conflict;
 						http.Response.Headers.Location = ready ? Client.CreateGamePairingCompletionPage(site, prompt.VerificationCode).ToString() : "/polacz-dziennik#" + prompt.VerificationCode;
 						// Finishing only after the response is sent lets the redirect reach the
 						// browser before the server stops.
