@@ -42,7 +42,7 @@ internal sealed class JournalWindow:Window{
     internal JournalWindow(){
         root=new Grid{RequestedTheme=ElementTheme.Dark,Background=JournalStyle.Brush("#081726"),IsTabStop=true,UseSystemFocusVisuals=false};
         body=new StackPanel{Spacing=11,Margin=new Thickness(16,0,16,0)};footer=new Grid{Height=36};
-        Title=WindowsInstallation.IsPackaged?global::Windows.ApplicationModel.Package.Current.DisplayName:"RalveFen: Dziennik pokładowy";SystemBackdrop=null;
+        Title=WindowsInstallation.IsPackaged?global::Windows.ApplicationModel.Package.Current.DisplayName:WindowsInstallation.ProductName;SystemBackdrop=null;
         hwnd=WindowNative.GetWindowHandle(this);sessionEnd=new WindowSessionEnd(hwnd,()=>{_=QuitAsync(true);});
         var presenter=(OverlappedPresenter)AppWindow.Presenter;presenter.IsMaximizable=false;presenter.IsResizable=false;presenter.SetBorderAndTitleBar(false,false);AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory,"Assets","RalveFenIcon.ico"));
         var scroller=new ScrollViewer{Margin=new Thickness(0,16,0,16),Content=body,HorizontalScrollMode=ScrollMode.Disabled,

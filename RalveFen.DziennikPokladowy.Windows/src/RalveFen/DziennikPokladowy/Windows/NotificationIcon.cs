@@ -99,7 +99,7 @@ internal sealed class NotificationIcon : IDisposable
 		Flags = 0x87,
 		Message = CallbackMessage,
 		Icon = icon,
-		Tip = WindowsInstallation.IsPackaged ? global::Windows.ApplicationModel.Package.Current.DisplayName : "RalveFen: Dziennik pokładowy",
+		Tip = WindowsInstallation.IsPackaged ? global::Windows.ApplicationModel.Package.Current.DisplayName : WindowsInstallation.ProductName,
 		Info = "",
 		InfoTitle = ""
 	};
