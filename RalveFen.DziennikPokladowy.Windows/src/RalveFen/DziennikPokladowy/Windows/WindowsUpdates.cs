@@ -124,8 +124,7 @@ namespace RalveFen.DziennikPokladowy.Windows
                 // The restart is registered first because ForceTargetAppShutdown closes this
                 // process during installation.
                 Marshal.ThrowExceptionForHR(RegisterApplicationRestart(hidden ? "--hidden" : "", 0));
-                PackageManager packages = new();
-                DeploymentResult result = await packages.AddPackageByAppInstallerFileAsync(manifest, AddPackageByAppInstallerOptions.ForceTargetAppShutdown, null);
+                DeploymentResult result = await new PackageManager().AddPackageByAppInstallerFileAsync(manifest, AddPackageByAppInstallerOptions.ForceTargetAppShutdown, null);
                 if (result.ExtendedErrorCode is { } installation) throw installation;
                 status = new WindowsUpdateStatus("Aktualizacja zainstalowana.", null, null);
             }
@@ -139,8 +138,7 @@ namespace RalveFen.DziennikPokladowy.Windows
         {
             using HttpClientHandler handler = new() { AllowAutoRedirect = false };
             using HttpClient client = new(handler) { MaxResponseContentBufferSize = 65536 };
-            using Stream value = manifest.IsFile ? File.OpenRead(manifest.LocalPath) : new MemoryStream(await client.GetByteArrayAsync(manifest, ct), false);
-            using Stream stream = value;
+            using Stream stream = manifest.IsFile ? File.OpenRead(manifest.LocalPath) : new MemoryStream(await client.GetByteArrayAsync(manifest, ct), false);
             // Files have no download cap, so their length is checked here as well.
             if (stream.Length > 65536) throw new InvalidDataException("Manifest jest za duży.");
             using XmlReader xml = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 65536 });
