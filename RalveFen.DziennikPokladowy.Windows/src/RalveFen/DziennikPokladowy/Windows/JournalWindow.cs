@@ -199,7 +199,7 @@ internal sealed class JournalWindow:Window{
     /// keeps running. Unlinked, the whole app quits.
     /// </summary>
     async Task ClosePanelAsync(){
-        bool linked=(await host.ReadBindingAsync()).Item1;
+        bool linked=(await host.ReadBindingAsync()).Paired;
         if(linked){Hide();tray?.Dispose();tray=null;}
         else await QuitAsync(false);
     }
