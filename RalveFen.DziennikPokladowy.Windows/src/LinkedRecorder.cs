@@ -279,10 +279,10 @@ internal static partial class LinkedRecorder
     internal static async Task<GameRememberedDevice.RecordingBinding?> TryOpenBindingAsync(
         GameRememberedDevice device, CancellationToken ct)
     {
-        using CancellationTokenSource attention = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using CancellationTokenSource limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // Opening the binding is limited to two minutes on top of ct.
-        attention.CancelAfter(TimeSpan.FromMinutes(2));
-        return await TryOpenBindingAsync(device, Console.Error, attention.Token, Retry);
+        limit.CancelAfter(TimeSpan.FromMinutes(2));
+        return await TryOpenBindingAsync(device, Console.Error, limit.Token, Retry);
     }
 
     /// <summary>
