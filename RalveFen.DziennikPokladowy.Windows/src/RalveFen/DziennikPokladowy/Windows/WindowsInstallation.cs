@@ -62,8 +62,8 @@ internal static class WindowsInstallation
         // signalled. Anything else is ignored.
         if (!name.StartsWith("Local\\RalveFenDziennikReady-", StringComparison.Ordinal) ||
             !Guid.TryParseExact(name["Local\\RalveFenDziennikReady-".Length..], "N", out _)) return;
-        if (EventWaitHandle.TryOpenExisting(name, out EventWaitHandle? event_))
-            using (event_) event_.Set();
+        if (EventWaitHandle.TryOpenExisting(name, out EventWaitHandle? ready))
+            using (ready) ready.Set();
     }
 }
 
