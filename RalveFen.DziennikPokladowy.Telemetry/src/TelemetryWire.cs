@@ -31,7 +31,7 @@ internal static class TelemetryWire
     private static TelemetryActor? ReadActor(ReadOnlySpan<byte> actor)
     {
         if (!TryMessage(actor, 2, out var payload)) return null;
-        ulong role = 0, activity = 0; long? index = null;
+        ulong role = 0, activity = 0; long? balance = null;
         var reader = new Reader(payload);
         while (reader.Next(out var field))
         {
@@ -40,8 +40,8 @@ internal static class TelemetryWire
             {
                 case 1: role = field.Value; break;
                 case 2: activity = field.Value; break;
-                // An index of 0 is treated as absent.
-                case 4: index = field.Value == 0 ? null : (long)field.Value; break;
+                // A balance of 0 is treated as absent.
+                case 4: balance = field.Value == 0 ? null : (long)field.Value; break;
             }
         }
         // Role 1 or 2 means Pilot whatever the activity; otherwise the activity decides.
@@ -50,28 +50,28 @@ internal static class TelemetryWire
             1 or 2 or 3 => GameCrewRole.Crew,
             _ => (GameCrewRole?)null,
         };
-        return new TelemetryActor(parsedRole, index);
+        return new TelemetryActor(parsedRole, balance);
     }
 
     private static TelemetryVehicle? ReadVehicle(ReadOnlySpan<byte> vehicle)
     {
         if (!TryMessage(vehicle, 2, out var payload)) return null;
-        GameEntityReference? ship = null; var voiceActive = false; bool? multicrew = null;
+        GameEntityReference? ship = null; var isSpaceship = false; bool? engines = null;
         Flight flight = default;
         var reader = new Reader(payload);
         while (reader.Next(out var field))
         {
             switch (field)
             {
-                case { Number: 4, Wire: Varint }: voiceActive = field.Value == 1; break;
+                case { Number: 4, Wire: Varint }: isSpaceship = field.Value == 1; break;
                 case { Number: 8, Wire: Bytes }: flight = ReadFlight(field.Data); break;
-                case { Number: 9, Wire: Bytes }: multicrew = ReadScalar(field.Data, 2) != 0; break;
+                case { Number: 9, Wire: Bytes }: engines = ReadScalar(field.Data, 2) != 0; break;
                 // Names over 128 bytes are dropped; invalid UTF-8 becomes U+FFFD.
                 case { Number: 2, Wire: Bytes }: ship = field.Data.Length <= 128 ? TelemetryFrame.Ship(Encoding.UTF8.GetString(field.Data)) : null; break;
             }
         }
         // Without field 8, flight stays default and all four flight values are null.
-        return new TelemetryVehicle(ship, voiceActive, multicrew, flight.Landed, flight.Gear, flight.Speed, flight.Altitude);
+        return new TelemetryVehicle(ship, isSpaceship, engines, flight.Landed, flight.Gear, flight.Speed, flight.Altitude);
     }
 
     private static Flight ReadFlight(ReadOnlySpan<byte> payload)
@@ -88,9 +88,9 @@ internal static class TelemetryWire
                 _ => null,
             };
         }
-        if (TryMessage(payload, 3, out var total))
+        if (TryMessage(payload, 3, out var instruments))
         {
-            var reader = new Reader(total);
+            var reader = new Reader(instruments);
             while (reader.Next(out var field))
             {
                 if (field.Wire != Fixed32 || field.Number is not (1 or 7)) continue;
@@ -170,15 +170,13 @@ internal static class TelemetryWire
             // Field numbers must lie in 1..0x1FFFFFFF, the protobuf range; a zero number also
             // catches a stray zero byte.
             if (number > 0x1FFFFFFF || number == 0) throw new InvalidDataException("Nieprawidłowe pole ramki telemetrii.");
-            // Despite its name, `wire` holds the field number (key >> 3) and `kind` the wire type
-            // (low three bits), in the order Field expects.
-            var wire = (int)(key >> 3); var kind = (int)(key & 7);
-            field = kind switch
+            var fieldNumber = (int)(key >> 3); var wireType = (int)(key & 7);
+            field = wireType switch
             {
-                Varint => new(wire, kind, ReadVarint(), default),
-                Fixed64 => new(wire, kind, BinaryPrimitives.ReadUInt64LittleEndian(Take(8)), default),
-                Bytes => new(wire, kind, 0, Take(ReadVarint())),
-                Fixed32 => new(wire, kind, BinaryPrimitives.ReadUInt32LittleEndian(Take(4)), default),
+                Varint => new(fieldNumber, wireType, ReadVarint(), default),
+                Fixed64 => new(fieldNumber, wireType, BinaryPrimitives.ReadUInt64LittleEndian(Take(8)), default),
+                Bytes => new(fieldNumber, wireType, 0, Take(ReadVarint())),
+                Fixed32 => new(fieldNumber, wireType, BinaryPrimitives.ReadUInt32LittleEndian(Take(4)), default),
                 _ => throw new InvalidDataException("Nieobsługiwane kodowanie pola telemetrii."),
             };
             return true;
