@@ -139,7 +139,7 @@ public sealed class TelemetryLiveSource
             RedirectStandardError = true
         };
         foreach (string argument in new[] { "-plaintext", "-connect-timeout", "2", "-max-msg-sz", "65536",
-                                            "-protoset", descriptorPath!, "-d", "{}", "127.0.0.1:2942", "sc.game.telemetry.v1.GameTelemetryService/TelemetryStream" })
+                                            "-protoset", descriptorPath!, "-d", "{}", TelemetryGrpcStream.Endpoint, TelemetryGrpcStream.ReadMethod })
             start.ArgumentList.Add(argument);
         try
         {

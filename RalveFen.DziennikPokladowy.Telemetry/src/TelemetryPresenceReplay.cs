@@ -40,7 +40,7 @@ public static class TelemetryPresenceReplay
             if ((TelemetryFrame.Property(root, "schemaVersion") is not { } schemaElement ||
                 schemaElement.ValueKind != JsonValueKind.Number ||
                 !schemaElement.TryGetInt32(out int schemaVersion) ||
-                schemaVersion != 1) ||
+                schemaVersion != ReplaySchemaVersion) ||
                 TelemetryFrame.Property(root, "observedAt") is not { } observedElement ||
                 observedElement.ValueKind != JsonValueKind.String ||
                 !observedElement.TryGetDateTimeOffset(out var observedAt))
