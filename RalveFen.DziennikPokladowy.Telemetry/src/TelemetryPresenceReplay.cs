@@ -63,8 +63,8 @@ public static class TelemetryPresenceReplay
         }
 
         // The last timestamp group has no later sample to trigger its flush.
-        if (reducer.Flush() is { } replayFinalWallet)
-            yield return replayFinalWallet;
+        if (reducer.Flush() is { } finalWallet)
+            yield return finalWallet;
     }
 
     internal static GameEventEnvelope Envelope<T>(
@@ -202,7 +202,7 @@ public static class TelemetryPresenceReplay
 
             // The baseline is cleared before the spaceship check, so a non-spaceship sample breaks
             // continuity and the next ship sample starts fresh.
-            var replayPrevious = previous;
+            var baseline = previous;
             previous = null;
             if (!vehicle.IsSpaceship || vehicle.Ship is null)
                 return default;
@@ -211,7 +211,7 @@ public static class TelemetryPresenceReplay
 
             // The current sample remains the new baseline even when the gap of 90 s or more
             // suppresses an event.
-            if (replayPrevious is not { } prior || observed - prior.At >= Expiry)
+            if (baseline is not { } prior || observed - prior.At >= Expiry)
                 return default;
             // A second vehicle sample at the same instant reports nothing. On the same ship, any
             // conflicting Landed or Gear value becomes null, so the next sample cannot raise an
@@ -270,10 +270,10 @@ public static class TelemetryPresenceReplay
                 return null;
             pending = null;
 
-            BalanceSample? replayPrevious = previous;
+            BalanceSample? baseline = previous;
             previous = sample;
             if (sample.Balance is not { } current ||
-                replayPrevious is not { Balance: { } old } prior || current == old || sample.At - prior.At >= Expiry)
+                baseline is not { Balance: { } old } prior || current == old || sample.At - prior.At >= Expiry)
                 return null;
 
             // The subtraction is done in decimal so it cannot overflow. For example, current
