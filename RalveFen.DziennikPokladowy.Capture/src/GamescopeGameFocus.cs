@@ -412,6 +412,7 @@ internal static class GamescopeGameFocus
     private const byte Success = 1;
     private const byte Reply = 1;
     private const int ByteQuad = 4;
+    private const int FixedBytes = 32;
     private const uint PointerRoot = 1;
     private const byte CardinalFormat = 32;
     private const byte GetProperty = 20;
@@ -435,14 +436,12 @@ internal static class GamescopeGameFocus
         return false;
       var extra = new byte[U16(header[6..]) * ByteQuad];
       Receive(extra);
-      // MaximumAncestry is 32, and here and in FocusConnection it also serves as the size of the
-      // fixed X11 setup block and reply header, so changing the ancestry limit changes protocol
-      // parsing. Byte 20 is the screen count, and exactly one screen is accepted.
-      if (extra.Length < MaximumAncestry || extra[20] != 1) return false;
+      // Byte 20 is the screen count, and exactly one screen is accepted.
+      if (extra.Length < FixedBytes || extra[20] != 1) return false;
       // Screens follow the 32 fixed bytes, the vendor string padded to 4 and 8 bytes per pixmap
       // format. Example: vendor length 13 and 2 formats give 32 + 16 + 16 = 64. A screen's first
       // word is its root window, and the screen has 40 fixed bytes.
-      var screen = MaximumAncestry +
+      var screen = FixedBytes +
         ((U16(extra.AsSpan(16)) + 3) & ~3) + extra[21] * 8;
       if (screen > extra.Length - 40 ||
           (root = U32(extra.AsSpan(screen))) <= PointerRoot)
@@ -466,13 +465,13 @@ internal static class GamescopeGameFocus
       Put(body[16..], 1u);
       // Format 32, type CARDINAL, no bytes after and one item are required. The value sits at byte
       // 32.
-      if (!Request(GetProperty, 0, body, MaximumAncestry + 4, out var reply) ||
+      if (!Request(GetProperty, 0, body, FixedBytes + 4, out var reply) ||
           reply[1] != CardinalFormat ||
           U32(reply.AsSpan(8)) != CardinalAtom ||
           U32(reply.AsSpan(12)) != 0 ||
           U32(reply.AsSpan(16)) != 1)
         return false;
-      window = U32(reply.AsSpan(MaximumAncestry));
+      window = U32(reply.AsSpan(FixedBytes));
       // 0 (None) and 1 (PointerRoot) are not windows.
       if (window <= PointerRoot) return false;
       // The server's own input focus must agree with the compositor's property.
@@ -480,7 +479,7 @@ internal static class GamescopeGameFocus
           GetInputFocus,
           0,
           ReadOnlySpan<byte>.Empty,
-          MaximumAncestry,
+          FixedBytes,
           out var focus) &&
         U32(focus.AsSpan(8)) == window;
     }
@@ -499,7 +498,7 @@ internal static class GamescopeGameFocus
           opcode,
           0,
           [1, 2, 0, 0],
-          MaximumAncestry,
+          FixedBytes,
           out var describe) &&
         U16(describe.AsSpan(8)) == 1 &&
         U16(describe.AsSpan(10)) >= 2 &&
@@ -524,7 +523,7 @@ internal static class GamescopeGameFocus
           opcode,
           QueryClientIds,
           specification,
-          MaximumAncestry + 16,
+          FixedBytes + 16,
           out var result) &&
         U32(result.AsSpan(8)) == 1 &&
         U32(result.AsSpan(36)) == mask &&
@@ -542,7 +541,7 @@ internal static class GamescopeGameFocus
       var body = new byte[4 + ((name.Length + 3) & ~3)];
       Put(body, checked((ushort)name.Length));
       name.CopyTo(body.AsSpan(4));
-      return Request(opcode, parameter, body, MaximumAncestry, out reply);
+      return Request(opcode, parameter, body, FixedBytes, out reply);
     }
 
     private bool Request(
@@ -561,13 +560,13 @@ internal static class GamescopeGameFocus
       ++sequence;
       Send(request);
       reply = new byte[replySize];
-      Receive(reply.AsSpan(0, MaximumAncestry));
+      Receive(reply.AsSpan(0, FixedBytes));
       // An error packet, a mismatched sequence or an unexpected length returns false with bytes
       // left unread. Every false result ends use of the connection.
       if (reply[0] != Reply || U16(reply.AsSpan(2)) != sequence ||
-        U32(reply.AsSpan(4)) != (uint)(replySize - MaximumAncestry) / 4)
+        U32(reply.AsSpan(4)) != (uint)(replySize - FixedBytes) / 4)
         return false;
-      Receive(reply.AsSpan(MaximumAncestry));
+      Receive(reply.AsSpan(FixedBytes));
       return true;
     }
 
