@@ -564,7 +564,7 @@ internal static class GamescopeGameFocus
       // An error packet, a mismatched sequence or an unexpected length returns false with bytes
       // left unread. Every false result ends use of the connection.
       if (reply[0] != Reply || U16(reply.AsSpan(2)) != sequence ||
-        U32(reply.AsSpan(4)) != (uint)(replySize - FixedBytes) / 4)
+        U32(reply.AsSpan(4)) != (uint)(replySize - FixedBytes) / ByteQuad)
         return false;
       Receive(reply.AsSpan(FixedBytes));
       return true;
