@@ -21,7 +21,7 @@ public sealed partial class AutomaticGameWindowSampler
             return null;
         var answer = await TerminalWindowCapture.RunHelperAsync(
             path,
-            [NativeX11 ? "--x11-once" : "--hyprland-once", "sample",
+            [NativeX11 ? TerminalWindowCapture.X11Argument : TerminalWindowCapture.HyprlandArgument, "sample",
                 focused.WindowId.ToString("x", CultureInfo.InvariantCulture),
                 (uploadColorBits ?? 8).ToString(CultureInfo.InvariantCulture)],
             header => ParseHeader(header)?.Length,

@@ -16,8 +16,8 @@ public sealed partial class TerminalWindowCapture {
   private const int MaximumPng = 512 * 1024;
   private const string PortalArgument = "--portal-once";
 
-  private const string HyprlandArgument = "--hyprland-once";
-  private const string X11Argument = "--x11-once";
+  internal const string HyprlandArgument = "--hyprland-once";
+  internal const string X11Argument = "--x11-once";
   /// <summary>
   /// The fixed 8-byte PNG file signature, which MatchesPng checks first.
   /// </summary>
