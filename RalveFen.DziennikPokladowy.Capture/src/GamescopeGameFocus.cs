@@ -67,7 +67,7 @@ internal static class GamescopeGameFocus
       var uid = GetUid();
       // Xwayland must share this PID namespace, so the PIDs seen here, in peer credentials and
       // from X-Resource compare directly.
-      var selfPid = new FileInfo("/proc/self/ns/pid").LinkTarget;
+      var pidNamespace = new FileInfo("/proc/self/ns/pid").LinkTarget;
       var configuredExecutable =
         Environment.GetEnvironmentVariable(GamescopeExecutableSetting) ??
         DefaultGamescopeExecutable;
@@ -80,7 +80,7 @@ internal static class GamescopeGameFocus
       // Root is rejected, and so are runs where the effective uid differs from the real one.
       if (uid == 0 ||
           uid != GetEffectiveUid() ||
-          selfPid is null ||
+          pidNamespace is null ||
           !Path.IsPathFullyQualified(configuredExecutable) ||
           !Guid.TryParse(
             File.ReadAllText("/proc/sys/kernel/random/boot_id"),
@@ -97,7 +97,7 @@ internal static class GamescopeGameFocus
       var firstDisplay = FindDisplay(compositorPid);
       if (firstDisplay is null) return false;
       var firstDisplayValue = firstDisplay.Value;
-      var firstX = FindXwayland(firstDisplayValue.Inode, uid, selfPid);
+      var firstX = FindXwayland(firstDisplayValue.Inode, uid, pidNamespace);
       // Xwayland must not have started before the compositor, which is the last ancestry entry.
       if (firstX is null ||
           firstX.Value.StartTicks < beforeFocus[^1].StartTicks)
@@ -147,7 +147,7 @@ internal static class GamescopeGameFocus
             firstX.Value.ProcessId,
             XwaylandExecutable) ||
           new FileInfo($"{Proc(firstX.Value.ProcessId)}/ns/pid").LinkTarget !=
-            selfPid ||
+            pidNamespace ||
           !ReadSocketInodes(firstX.Value.ProcessId).Contains(
             firstDisplayValue.Inode) ||
           !connection.TryReadFocusedWindow(out var currentWindow) ||
@@ -350,9 +350,9 @@ internal static class GamescopeGameFocus
   {
     // The file at the path and the running image must be the same inode on the same device, and
     // both must pass the ownership and mode rule. This rejects a file swapped in after exec.
-    return StatX(CurrentDirectory, path, FollowLink, RequiredFields, out var root) == 0 &&
-      (root.Mask & RequiredFields) == RequiredFields &&
-      root.IsTrustedExecutable(configuredOwner) &&
+    return StatX(CurrentDirectory, path, FollowLink, RequiredFields, out var file) == 0 &&
+      (file.Mask & RequiredFields) == RequiredFields &&
+      file.IsTrustedExecutable(configuredOwner) &&
       new FileInfo($"{Proc(pid)}/exe").LinkTarget == path &&
       StatX(
         CurrentDirectory,
@@ -362,9 +362,9 @@ internal static class GamescopeGameFocus
         out var actual) == 0 &&
       (actual.Mask & RequiredFields) == RequiredFields &&
       actual.IsTrustedExecutable(configuredOwner) &&
-      actual.Inode == root.Inode &&
-      actual.DeviceMajor == root.DeviceMajor &&
-      actual.DeviceMinor == root.DeviceMinor;
+      actual.Inode == file.Inode &&
+      actual.DeviceMajor == file.DeviceMajor &&
+      actual.DeviceMinor == file.DeviceMinor;
   }
 
   private readonly record struct ProcessStamp(
@@ -499,13 +499,13 @@ internal static class GamescopeGameFocus
           0,
           [1, 2, 0, 0],
           FixedBytes,
-          out var describe) &&
-        U16(describe.AsSpan(8)) == 1 &&
-        U16(describe.AsSpan(10)) >= 2 &&
-        Queried(opcode, window, XResLocalClientPid, gamePid);
+          out var version) &&
+        U16(version.AsSpan(8)) == 1 &&
+        U16(version.AsSpan(10)) >= 2 &&
+        ClientPidMatches(opcode, window, XResLocalClientPid, gamePid);
     }
 
-    private bool Queried(
+    private bool ClientPidMatches(
       byte opcode,
       uint window,
       uint mask,
